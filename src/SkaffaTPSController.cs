@@ -133,7 +133,7 @@ public class SkaffaTPSController : MonoBehaviour
 
     /* ---------- networking extra's ---------- */
     private string playerId;
-    public string PlayerId { get; set; }
+    public string PlayerId { get => playerId; set => playerId = value; }
     private Health healthComponent;
     
     [Header("Networking")]
@@ -148,7 +148,7 @@ public class SkaffaTPSController : MonoBehaviour
     
     [Tooltip("Factie ID (0=Naamloos, 1=Revolutionairen, 2=Stadsraad, 3=Bandieten, 4=Handelsgilde)")]
     public int factionId = 0;
-    public string FactionId { get; set; } = "default";
+    public string FactionId { get => factionId.ToString(); set => int.TryParse(value, out factionId); }
     
     /* ---------- housekeeping ---------- */
     private float lastPositionSyncTime = 0f;

@@ -216,6 +216,15 @@ public class UDPGameClient : MonoBehaviour
                     HandlePlayerMoved(packet);
                     break;
                     
+                case "WORLD_UPDATE":
+                    foreach (var worldPlayer in (JArray)packet.data["players"])
+                    {
+                        var moved = new GamePacket { type = "PLAYER_MOVED", playerId = (string)worldPlayer["playerId"], data = worldPlayer.ToObject<Dictionary<string, object>>() };
+                        HandlePlayerJoined(moved);
+                        HandlePlayerMoved(moved);
+                    }
+                    break;
+                    
                 case "CHAT_MESSAGE":
                     HandleChatMessage(packet);
                     break;
@@ -269,7 +278,7 @@ public class UDPGameClient : MonoBehaviour
     {
         if (packet.data == null) return;
         
-        string playerId = packet.data.ContainsKey("id") ? packet.data["id"].ToString() : "";
+        string playerId = packet.playerId ?? "";
         string username = packet.data.ContainsKey("username") ? packet.data["username"].ToString() : "Unknown";
         
         if (playerId != this.playerId && !remotePlayers.ContainsKey(playerId))
@@ -296,7 +305,7 @@ public class UDPGameClient : MonoBehaviour
     {
         if (packet.data == null) return;
         
-        string playerId = packet.data.ContainsKey("playerId") ? packet.data["playerId"].ToString() : "";
+        string playerId = packet.playerId ?? "";
         
         if (remotePlayers.ContainsKey(playerId))
         {
@@ -500,6 +509,7 @@ public class UDPGameClient : MonoBehaviour
     public void Disconnect()
     {
         LogMessage("Disconnecting van game server...");
+        SendPacket(new GamePacket { type = "PLAYER_LEAVE", playerId = playerId });
         isConnected = false;
         
         if (udpClient != null)

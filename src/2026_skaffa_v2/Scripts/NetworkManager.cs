@@ -554,7 +554,7 @@ public class SkaffaNetworkManager : MonoBehaviour
     public class FactionsResponse
     {
         public string status;
-        public FactionsData data;
+        public List<FactionData> data;
     }
     
     [Serializable]
@@ -646,7 +646,7 @@ public class SkaffaNetworkManager : MonoBehaviour
                     if (data.status == "success")
                     {
                         factions.Clear();
-                        foreach (var faction in data.data.data)
+                        foreach (var faction in data.data)
                         {
                             factions[faction.factionId] = faction;
                         }
@@ -681,7 +681,7 @@ public class SkaffaNetworkManager : MonoBehaviour
                         if (data.status == "success")
                         {
                             factions.Clear();
-                            foreach (var faction in data.data.data)
+                            foreach (var faction in data.data)
                             {
                                 factions[faction.factionId] = faction;
                             }

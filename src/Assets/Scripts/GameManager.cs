@@ -218,6 +218,8 @@ public class GameManager : MonoBehaviour
         
         if (NetworkManager.Instance != null)
         {
+            NetworkManager.Instance.SetAuthToken(AuthToken);
+            NetworkManager.Instance.Get("/auth/me", null, OnTokenValidated);
         }
     }
     

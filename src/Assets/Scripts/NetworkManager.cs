@@ -520,8 +520,8 @@ public class NetworkManager : MonoBehaviour
         Debug.LogError($"[NetworkManager] {message}");
     }
 
-    public bool IsBackendConnected => isBackendConnected;
-    public bool IsGameServerConnected => isGameServerConnected;
+    public bool IsBackendConnected => isMasterServerConnected;
+    public bool IsGameServerConnected => isCurrentGameServerConnected;
 
     public void ConnectToGameServer()
     {
@@ -588,7 +588,8 @@ public class NetworkManager : MonoBehaviour
     /// </summary>
     public void SetBackendUrl(string address, int port)
     {
-        masterServerAddress = "http://" + address;
+        var uri = new System.Uri(address.Contains("://") ? address : "http://" + address);
+        masterServerAddress = uri.Scheme + "://" + uri.Host;
         masterServerPort = port;
         LogMessage($"[NetworkManager] Backend URL set to: {masterServerAddress}:{masterServerPort}");
     }
@@ -612,6 +613,7 @@ public class NetworkManager : MonoBehaviour
         bool connectionSuccess = false;
         bool connectionComplete = false;
         
+        yield return TestMasterServerConnection();
         ConnectToMasterServer("test-client", (success, message) => {
             connectionSuccess = success;
             connectionComplete = true;

@@ -122,8 +122,8 @@ public class NetworkSyncManager : MonoBehaviour
         try
         {
             // Parse de JSON response
-            var playerData = JsonConvert.DeserializeObject<Dictionary<string, object>>(response);
-            if (playerData == null || !playerData.ContainsKey("players"))
+            var playersArray = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response);
+            if (playersArray == null)
             {
                 Debug.LogError("[NetworkSync] Ongeldige spelerdata ontvangen");
                 return;
@@ -133,7 +133,6 @@ public class NetworkSyncManager : MonoBehaviour
             HashSet<string> activePlayerIds = new HashSet<string>();
             
             // Verwerk alle spelers
-            var playersArray = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(playerData["players"].ToString());
             foreach (var player in playersArray)
             {
                 string playerId = player["id"].ToString();

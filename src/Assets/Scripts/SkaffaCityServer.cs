@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using UnityEngine;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 /// <summary>
 /// SkaffaCity Dedicated Server - Runs headless without GUI for multiplayer games
@@ -499,6 +500,10 @@ public class SkaffaCityServer : MonoBehaviour
                     HandlePlayerLeave(packet, clientKey);
                     break;
                     
+                case "CHAT_MESSAGE":
+                    HandleChatMessage(packet);
+                    break;
+                    
                 default:
                     LogMessage($"Unknown packet type: {packet.type}");
                     break;
@@ -547,6 +552,7 @@ public class SkaffaCityServer : MonoBehaviour
         connectedPlayers[playerId] = serverPlayer;
         
         LogMessage($"✅ Player joined: {username} ({playerId}) from {clientEndPoint}");
+        GetComponent<ServerNetworkManager>()?.NotifyPlayerJoined(playerId, username);
         
         // Send welcome packet to new player
         SendPacket(clientEndPoint, new GamePacket
@@ -590,7 +596,8 @@ public class SkaffaCityServer : MonoBehaviour
             // Update player position
             if (packet.data.ContainsKey("position"))
             {
-                var posData = packet.data["position"] as Dictionary<string, object>;
+                var posData = packet.data["position"] as Dictionary<string, object>
+                    ?? (packet.data["position"] as JObject)?.ToObject<Dictionary<string, object>>();
                 if (posData != null)
                 {
                     player.position = new Vector3(
@@ -604,7 +611,8 @@ public class SkaffaCityServer : MonoBehaviour
             // Update player rotation
             if (packet.data.ContainsKey("rotation"))
             {
-                var rotData = packet.data["rotation"] as Dictionary<string, object>;
+                var rotData = packet.data["rotation"] as Dictionary<string, object>
+                    ?? (packet.data["rotation"] as JObject)?.ToObject<Dictionary<string, object>>();
                 if (rotData != null)
                 {
                     player.rotation = new Vector3(
@@ -632,6 +640,21 @@ public class SkaffaCityServer : MonoBehaviour
     }
     
     /// <summary>
+    /// Pass chat messages on to all players, with the sender's name
+    /// </summary>
+    private void HandleChatMessage(GamePacket packet)
+    {
+        if (!connectedPlayers.ContainsKey(packet.playerId) || packet.data == null) return;
+        
+        var player = connectedPlayers[packet.playerId];
+        player.lastSeen = Time.realtimeSinceStartup;
+        packet.data["playerId"] = packet.playerId;
+        packet.data["username"] = player.username;
+        
+        BroadcastToAll(packet);
+    }
+    
+    /// <summary>
     /// Handle ping requests
     /// </summary>
     private void HandlePing(GamePacket packet, IPEndPoint clientEndPoint)
@@ -654,6 +677,7 @@ public class SkaffaCityServer : MonoBehaviour
             connectedPlayers.Remove(packet.playerId);
             
             LogMessage($"👋 Player left: {player.username} ({packet.playerId})");
+            GetComponent<ServerNetworkManager>()?.NotifyPlayerLeft(packet.playerId, player.username);
             
             BroadcastToAll(new GamePacket
             {
@@ -725,6 +749,7 @@ public class SkaffaCityServer : MonoBehaviour
             connectedPlayers.Remove(playerId);
             
             LogMessage($"⏰ Player timed out: {player.username} ({playerId})");
+            GetComponent<ServerNetworkManager>()?.NotifyPlayerLeft(playerId, player.username);
             
             BroadcastToAll(new GamePacket
             {

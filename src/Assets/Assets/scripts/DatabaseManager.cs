@@ -26,8 +26,9 @@ public class DatabaseManager : MonoBehaviour
         DontDestroyOnLoad(gameObject);
     }
 
-    // Base URL for all API endpoints
-    private const string BaseUrl = "https://skaffacity-backend.example/skaffacity/api/";
+    [Header("Backend")]
+    [Tooltip("Base URL for all API endpoints")]
+    public string BaseUrl = "https://skaffacity-backend.example/skaffacity/api/";
 
     // --------------------------------------------------------------
     // GET helpers

@@ -40,6 +40,7 @@ namespace UnityEngine
         /// <summary>Forgets every object and scene, as a fresh player start.</summary>
         public static void Reset()
         {
+            foreach (var go in objects.Where(o => !o.destroyed && o.transform.parent == null).ToList()) DestroyNow(go);
             foreach (var go in objects.ToList()) go.destroyed = true;
             objects.Clear();
             pending.Clear();
@@ -54,6 +55,7 @@ namespace UnityEngine
             SceneManagement.SceneManager.Reset();
             PlayerPrefs.Reload();
             Application.targetFrameRate = -1;
+            Application.isBatchMode = Environment.GetCommandLineArgs().Contains("-batchmode");
             lastFrameTime = clock.Elapsed.TotalSeconds;
         }
 

@@ -1,0 +1,72 @@
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+/// <summary>Scene loading without a server: SceneReference, LoadingScreen and SkaffaCitySceneManager.</summary>
+public class SceneLoadingTests
+{
+    [Fact]
+    public void SceneReference_LoadsByBuildIndex_UnlessDisabled()
+    {
+        Game.Start("MainMenu");
+        var reference = new SceneReference { sceneName = "MultiplayerTest", buildIndex = 2, isEnabled = false };
+        reference.LoadScene();
+        EngineHost.RunFrames(2);
+        Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
+
+        reference.isEnabled = true;
+        reference.LoadScene();
+        EngineHost.RunFrames(2);
+        Assert.Equal("MultiplayerTest", SceneManager.GetActiveScene().name);
+        Assert.Equal(2, SceneManager.GetActiveScene().buildIndex);
+        Assert.NotNull(Object.FindObjectOfType<MultiplayerTestManager>());
+        Assert.Null(Object.FindObjectOfType<MainMenuManager>());
+    }
+
+    [Fact]
+    public void LoadingScreen_ShowsProgressAndFades()
+    {
+        Game.Start("MainMenu");
+        var screen = Object.FindObjectsOfType<SkaffaCitySceneManager>()[0].loadingScreen.GetComponent<LoadingScreen>();
+        screen.gameObject.SetActive(true);
+        EngineHost.RunFrames(1);
+        screen.UpdateProgress(0.456f, "Stad laden...");
+        Assert.Equal("46%", screen.percentageText.text);
+        Assert.Equal(0.456f, screen.progressBar.value, 3);
+        Assert.Equal("Stad laden...", screen.statusText.text);
+        screen.UpdateProgress(1.7f);
+        Assert.Equal("100%", screen.percentageText.text);
+
+        var group = screen.GetComponent<CanvasGroup>();
+        screen.SetVisibility(true, true);
+        Assert.Equal(1f, group.alpha);
+        screen.SetVisibility(false);
+        EngineHost.RunFrames(3);
+        Assert.InRange(group.alpha, 0.01f, 0.99f);
+        EngineHost.RunFor(screen.fadeOutTime + 0.2f);
+        Assert.Equal(0f, group.alpha);
+        Assert.False(screen.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void SceneManager_LoadsByNameWithProgress_RefusesUnknownAndTheCityWhenLoggedOut()
+    {
+        Game.Start("MainMenu");
+        var manager = SkaffaCitySceneManager.Instance;
+
+        manager.LoadScene("Atlantis");
+        Assert.True(Game.Logged("Scene 'Atlantis' not found in configuration!"));
+
+        manager.LoadScene("SkaffaCity");
+        Assert.True(Game.Logged("Cannot load game scene: Player not logged in!"));
+        Game.Wait(() => !manager.IsLoading(), 5);
+        Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
+
+        manager.LoadScene("MultiplayerTest");
+        Assert.True(manager.IsLoading());
+        Assert.True(Game.Wait(() => !manager.IsLoading(), 8));
+        Assert.Equal("MultiplayerTest", manager.GetCurrentSceneName());
+        Assert.True(EngineHost.OutputContains("Loading MultiplayerTest... (33"));
+        Assert.True(EngineHost.OutputContains("Finalizing... (100"));
+    }
+}

@@ -68,6 +68,8 @@ namespace UnityEngine.SceneManagement
         }
 
         /// <summary>Loads a scene now: unloads the current one, builds and wakes the new one, raises the events.</summary>
+        public static void Load(string name) => Load(IndexOf(name));
+
         public static void Load(int index)
         {
             Scene old = active;

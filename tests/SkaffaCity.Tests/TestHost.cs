@@ -25,18 +25,19 @@ public static class Game
     }
 
     /// <summary>A new player start on a new device; with masterUrl as the start's -masterurl.</summary>
-    public static void Start(string scene, string masterUrl = null, string device = null)
+    public static void Start(string scene, string masterUrl = null, string device = null, int frames = 3)
     {
+        Environment.SetEnvironmentVariable("SKAFFA_DEVICE_ID", "restart");
+        GameManager.ClearPlayerInfo(); // a new process holds no player info in memory
         Directory.SetCurrentDirectory(Root);
         Environment.SetEnvironmentVariable("SKAFFA_DATA_DIR", Path.Combine(Path.GetTempPath(), "skaffa-tests-" + Environment.ProcessId));
         Environment.SetEnvironmentVariable("SKAFFA_DEVICE_ID", device ?? "device-" + Guid.NewGuid().ToString("N").Substring(0, 8));
         EngineHost.Echo = false;
         EngineHost.Reset();
-        GameManager.ClearPlayerInfo();
         StartOptions.MasterUrl = masterUrl;
         StartOptions.RegisterScenes();
-        SceneManager.LoadScene(scene);
-        EngineHost.RunFrames(3);
+        SceneManager.Load(scene);
+        EngineHost.RunFrames(frames);
     }
 
     public static T Find<T>(string name = null) where T : Component =>

@@ -56,6 +56,22 @@ public static class Game
 
     public static bool Logged(string text, float seconds = 10f) => Wait(() => EngineHost.OutputContains(text), seconds);
 
+    /// <summary>A player who logs in on the main menu and presses Play, as a person does.</summary>
+    public static SkaffaTPSController City(Master master, string user, string device = null)
+    {
+        master.Account(user);
+        Start("MainMenu", master.Url, device);
+        Do("type BackendAddress http://127.0.0.1", $"type BackendPort {master.Port}", "click TestConnectionButton");
+        var menu = Find<MainMenuManager>();
+        Wait(() => menu.connectionStatusText.text.StartsWith("Backend"));
+        Do($"type LoginUsername {user}", "type LoginPassword geheim1", "click LoginButton");
+        Assert.True(Wait(() => menu.mainMenuPanel.activeSelf, 8), "login");
+        Do("click PlayButton");
+        Assert.True(Logged("Game ready to play!"), "city");
+        Assert.True(Logged("[TPS] Speler succesvol geregistreerd bij server."), "registered");
+        return Find<SkaffaTPSController>();
+    }
+
     public static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);

@@ -95,7 +95,7 @@ public class NetworkUIDemo : MonoBehaviour
             // Re-enable button regardless of result
             UnityMainThreadDispatcher.Instance().Enqueue(() => {
                 loginButton.interactable = true;
-                loginButton.GetComponentInChildren<TextMeshProUGUI>().text = "Inloggen";
+                loginButton.GetComponentInChildren<TextMeshProUGUI>(true).text = "Inloggen";
                 
                 if (success && userData != null)
                 {
@@ -150,7 +150,7 @@ public class NetworkUIDemo : MonoBehaviour
             // Re-enable button regardless of result
             UnityMainThreadDispatcher.Instance().Enqueue(() => {
                 registerButton.interactable = true;
-                registerButton.GetComponentInChildren<TextMeshProUGUI>().text = "Registreren";
+                registerButton.GetComponentInChildren<TextMeshProUGUI>(true).text = "Registreren";
                 
                 if (success && userData != null)
                 {

@@ -17,6 +17,23 @@ public static class Game
 {
     public static readonly string Root = FindRoot();
 
+    static Game()
+    {
+        Console.SetOut(new CaptureWriter()); // the servers write their log straight to the console
+    }
+
+    private sealed class CaptureWriter : TextWriter
+    {
+        private readonly StringBuilder line = new StringBuilder();
+        public override Encoding Encoding => Encoding.UTF8;
+        public override void Write(char value)
+        {
+            if (value != '\n') { line.Append(value); return; }
+            lock (EngineHost.Output) EngineHost.Output.Add(line.ToString());
+            line.Clear();
+        }
+    }
+
     private static string FindRoot()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
@@ -25,8 +42,9 @@ public static class Game
     }
 
     /// <summary>A new player start on a new device; with masterUrl as the start's -masterurl.</summary>
-    public static void Start(string scene, string masterUrl = null, string device = null, int frames = 3)
+    public static void Start(string scene, string masterUrl = null, string device = null, int frames = 3, bool batch = false)
     {
+        foreach (var name in new[] { "MASTER_SERVER_URL", "SKAFFA_SERVER_ID", "SKAFFA_SERVER_PORT", "SERVER_PORT" }) Environment.SetEnvironmentVariable(name, null);
         Environment.SetEnvironmentVariable("SKAFFA_DEVICE_ID", "restart");
         GameManager.ClearPlayerInfo(); // a new process holds no player info in memory
         Directory.SetCurrentDirectory(Root);
@@ -34,6 +52,7 @@ public static class Game
         Environment.SetEnvironmentVariable("SKAFFA_DEVICE_ID", device ?? "device-" + Guid.NewGuid().ToString("N").Substring(0, 8));
         EngineHost.Echo = false;
         EngineHost.Reset();
+        Application.isBatchMode = batch;
         StartOptions.MasterUrl = masterUrl;
         StartOptions.RegisterScenes();
         SceneManager.Load(scene);

@@ -121,15 +121,39 @@ namespace UnityEngine
             foreach (var c in go.GetComponents<MonoBehaviour>())
             {
                 if (componentName != null && c.GetType().Name != componentName) continue;
-                var m = c.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public)
-                    .FirstOrDefault(mi => mi.Name == method && mi.GetParameters().Length == args.Length);
+                var methods = c.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public).Where(mi => mi.Name == method).ToList();
+                var m = methods.FirstOrDefault(mi => mi.GetParameters().Length == args.Length);
+                if (m == null && args.Length > 1)
+                {
+                    // one text argument may hold spaces: "call Player SendChatMessage hallo allemaal"
+                    m = methods.FirstOrDefault(mi => mi.GetParameters().Length == 1 && mi.GetParameters()[0].ParameterType == typeof(string));
+                    if (m != null) args = new[] { string.Join(' ', args) };
+                }
                 if (m == null) continue;
                 var values = m.GetParameters().Select((pi, i) => Convert(args[i], pi.ParameterType)).ToArray();
-                try { m.Invoke(c, values); }
+                try
+                {
+                    object result = m.Invoke(c, values);
+                    if (m.ReturnType != typeof(void)) Say($"{objectName}.{method} = {Describe(result)}");
+                }
                 catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
                 return;
             }
             Say($"{objectName} has no public method {method} taking {args.Length} argument(s)");
+        }
+
+        // A returned value as a person reads it: plain values as they are, collections item by item, objects field by field.
+        private static string Describe(object value)
+        {
+            if (value == null) return "null";
+            if (value is string || value.GetType().IsPrimitive || value is Vector3 || value is Object) return value.ToString();
+            if (value is System.Collections.IDictionary dict)
+            {
+                return "{" + string.Join("; ", dict.Keys.Cast<object>().Select(k => $"{k}: {Describe(dict[k])}")) + "}";
+            }
+            if (value is System.Collections.IEnumerable list) return "[" + string.Join("; ", list.Cast<object>().Select(Describe)) + "]";
+            var fields = value.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public);
+            return fields.Length == 0 ? value.ToString() : string.Join(" ", fields.Select(f => $"{f.Name}={f.GetValue(value)}"));
         }
 
         private static object Convert(string s, Type t)

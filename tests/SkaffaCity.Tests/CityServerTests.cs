@@ -185,6 +185,6 @@ public class CityServerTests
         EconomyManager.SubtractSKAFF("wallet-1", 50);
         Assert.True(Game.Wait(() => (long)Profile(master, "wallet-1")["skaff"] == 0));
         Assert.False(EconomyManager.HasEnoughSKAFF("wallet-1", 1));
-        Assert.True(EngineHost.OutputContains("[Economy] -50 SKAFF van wallet-1"));
+        Assert.True(Game.Logged("[Economy] -50 SKAFF van wallet-1"));
     }
 }

@@ -53,7 +53,16 @@ public static class Game
         EngineHost.Echo = false;
         EngineHost.Reset();
         Application.isBatchMode = batch;
-        StartOptions.MasterUrl = masterUrl;
+        // a device that once typed a loopback address where nothing listens, so no run looks up the scripts' example hosts
+        if (!PlayerPrefs.HasKey("BackendServerAddress"))
+        {
+            PlayerPrefs.SetString("BackendServerAddress", "http://127.0.0.1");
+            PlayerPrefs.SetInt("BackendServerPort", ClosedPort);
+            PlayerPrefs.SetString("GameServerAddress", "127.0.0.1");
+            PlayerPrefs.SetInt("GameServerPort", ClosedPort);
+            PlayerPrefs.Save();
+        }
+        StartOptions.MasterUrl = masterUrl ?? $"http://127.0.0.1:{ClosedPort}";
         StartOptions.RegisterScenes();
         SceneManager.Load(scene);
         EngineHost.RunFrames(frames);
@@ -90,6 +99,8 @@ public static class Game
         Assert.True(Logged("[TPS] Speler succesvol geregistreerd bij server."), "registered");
         return Find<SkaffaTPSController>();
     }
+
+    private static readonly int ClosedPort = FreePort();
 
     public static int FreePort()
     {

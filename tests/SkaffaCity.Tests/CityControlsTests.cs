@@ -73,6 +73,35 @@ public class CityControlsTests
     }
 
     [Fact]
+    public void CameraEffects_CollisionRecoilAndLean()
+    {
+        var tps = StartCity();
+        var cam = Camera.main.transform;
+        EngineHost.RunFor(1f);
+        float free = Vector3.Distance(cam.position, tps.transform.position);
+        var wall = new GameObject("Wall").AddComponent<BoxCollider>();
+        wall.transform.position = new Vector3(0, 1.5f, -2f);
+        wall.size = new Vector3(6, 5, 0.5f);
+        EngineHost.RunFor(1f);
+        Assert.True(Vector3.Distance(cam.position, tps.transform.position) < free - 1f);
+        UnityEngine.Object.DestroyImmediate(wall.gameObject);
+
+        float pitch = cam.eulerAngles.x;
+        tps.recoilAmount = 1f;
+        tps.maxRecoilAngle = 10f;
+        tps.ApplyRecoil();
+        EngineHost.RunFor(0.3f);
+        Assert.True(Mathf.DeltaAngle(pitch, cam.eulerAngles.x) < -2f);
+        EngineHost.RunFor(3f);
+        Assert.InRange(Mathf.DeltaAngle(pitch, cam.eulerAngles.x), -0.5f, 0.5f);
+
+        tps.SetLean(1f);
+        EngineHost.RunFor(1f);
+        Assert.Equal(15f, tps.leanAngle);
+        Assert.InRange(Mathf.DeltaAngle(0f, cam.eulerAngles.z), 2f, 15f);
+    }
+
+    [Fact]
     public void Crosshair_ShowsOnlyWhileAiming()
     {
         StartCity();

@@ -71,6 +71,7 @@ public class DedicatedServerTests
         Assert.True(Game.Logged("[SERVER_NET] ✅ Registration successful: Server registered"));
         Assert.True(Game.Wait(() => master.Call("POST", "/client/connectmaster")["data"]["availableServers"].Any(s => (string)s["id"] == "city-t" && (int)s["port"] == port)));
 
+        Assert.True(Game.Logged("📊 Server Stats - Players: 0/50", 8));
         master.Call("POST", "/internal/servers/unregister", new { serverId = "city-t" });
         Assert.True(Game.Logged("❌ Heartbeat failed: HTTP/1.1 404 Not Found"));
         Assert.True(Game.Wait(() => master.Call("POST", "/client/connectmaster")["data"]["availableServers"].Any()));
@@ -110,6 +111,9 @@ public class DedicatedServerTests
 
             bram.transform.position = new Vector3(12, 0, -3);
             Assert.True(Game.Wait(() => anna.GetRemotePlayers()["pB"].position == new Vector3(12, 0, -3)));
+
+            bram.SendPacket(new GamePacket { type = "PLAYER_ACTION", playerId = "pB", data = new Dictionary<string, object> { ["action"] = "wave" } });
+            Assert.True(Game.Logged("[UDPGameClient] Unknown packet type: PLAYER_ACTION")); // passed on to the others
 
             bram.SendChatMessage("hallo stad");
             Assert.True(Game.Wait(() => chat.Count(c => c == "Bram: hallo stad") == 2));

@@ -43,7 +43,6 @@ public sealed class ApiError : Exception
 public sealed class MasterServer
 {
     private readonly object gate = new object();
-    private readonly string dataDir;
     private readonly double offlineAfter;
     private readonly List<HttpListener> listeners = new List<HttpListener>();
 
@@ -63,13 +62,11 @@ public sealed class MasterServer
     private readonly List<JObject> transactions = new List<JObject>();
     private readonly JObject serverConfig;
     private readonly Dictionary<string, JObject> gameServers = new Dictionary<string, JObject>();
-    private readonly List<JObject> playerEvents = new List<JObject>();
     private readonly Dictionary<string, JObject> profiles = new Dictionary<string, JObject>();
     private long nextUserId = 1, nextId = 1;
 
     public MasterServer(string dataDir, double offlineAfter)
     {
-        this.dataDir = dataDir;
         this.offlineAfter = offlineAfter;
         miningLocations = JArray.Parse(File.ReadAllText(Path.Combine(dataDir, "mining-locations.json")));
         shopItems = JArray.Parse(File.ReadAllText(Path.Combine(dataDir, "shop-items.json")));
@@ -367,7 +364,6 @@ public sealed class MasterServer
                 var s = Server(Need(json, "serverId"));
                 string action = Need(json, "action");
                 s["playerCount"] = Math.Max(0, (int)s["playerCount"] + (action == "join" ? 1 : action == "leave" ? -1 : 0));
-                playerEvents.Add(json);
                 return Ok(null, $"Player {action} recorded");
             }
             case "POST /internal/servers/unregister":

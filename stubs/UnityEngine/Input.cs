@@ -54,9 +54,7 @@ namespace UnityEngine
             pressedOnce.Clear();
             var actions = nextFrame.ToList();
             nextFrame.Clear();
-            // a key pressed once is held for this frame only
             foreach (var a in actions) a();
-            pressedOnce.IntersectWith(held);
             mouseX = pendingMouseX;
             mouseY = pendingMouseY;
             pendingMouseX = pendingMouseY = 0f;

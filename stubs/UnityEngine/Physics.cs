@@ -205,11 +205,9 @@ namespace UnityEngine
             return flags;
         }
 
-        private (Vector3 min, Vector3 max) Box => Bounds;
-
         private bool BlockedBySolid()
         {
-            var (min, max) = Box;
+            var (min, max) = Bounds;
             foreach (var c in EngineHost.FindAll<Collider>())
             {
                 if (c == this || c.isTrigger || !c.enabled || c is not BoxCollider box) continue;
@@ -221,7 +219,7 @@ namespace UnityEngine
 
         private void SendTriggers()
         {
-            var (min, max) = Box;
+            var (min, max) = Bounds;
             var now = new HashSet<Collider>();
             foreach (var c in EngineHost.FindAll<Collider>())
             {

@@ -77,6 +77,23 @@ public static class SceneKit
         return list.ToArray();
     }
 
+    /// <summary>The profile backend's DatabaseManager (pointed at the master's backend) and its coroutine host.</summary>
+    public static void ProfileBackend()
+    {
+        Add<PelderaMonoBehaviour>("Peldera");
+        var database = Add<DatabaseManager>("DatabaseManager");
+        if (StartOptions.MasterUrl != null) database.BaseUrl = StartOptions.MasterUrl + "/skaffacity/api/";
+    }
+
+    /// <summary>The camera tagged MainCamera, behind the spawn point.</summary>
+    public static Camera MainCamera()
+    {
+        var camera = Add<Camera>("Main Camera");
+        camera.tag = "MainCamera";
+        camera.transform.position = new Vector3(0, 2, -4);
+        return camera;
+    }
+
     /// <summary>The address part and port of a URL such as http://127.0.0.1:25566.</summary>
     public static (string address, int port) Split(string url)
     {

@@ -11,12 +11,8 @@ public static class MultiplayerTestScene
     public static void Build()
     {
         Box("Ground", new Vector3(0, -0.5f, 0), new Vector3(100, 1, 100));
-        Add<PelderaMonoBehaviour>("Peldera");
-        var database = Add<DatabaseManager>("DatabaseManager");
-        if (StartOptions.MasterUrl != null) database.BaseUrl = StartOptions.MasterUrl + "/skaffacity/api/";
-        var camera = Add<Camera>("Main Camera");
-        camera.tag = "MainCamera";
-        camera.transform.position = new Vector3(0, 2, -4);
+        ProfileBackend();
+        var camera = MainCamera();
 
         var network = Add<NetworkManager>("NetworkManager");
         if (StartOptions.MasterUrl != null) (network.masterServerAddress, network.masterServerPort) = Split(StartOptions.MasterUrl);

@@ -21,14 +21,10 @@ public static class SkaffaCityScene
             item.gameObject.AddComponent<Item>();
         }
         var sun = Add<Light>("Sun");
-        Add<PelderaMonoBehaviour>("Peldera");
-        var database = Add<DatabaseManager>("DatabaseManager");
-        if (StartOptions.MasterUrl != null) database.BaseUrl = StartOptions.MasterUrl + "/skaffacity/api/";
+        ProfileBackend();
         Add<UnityMainThreadDispatcher>("UnityMainThreadDispatcher");
 
-        var camera = Add<Camera>("Main Camera");
-        camera.tag = "MainCamera";
-        camera.transform.position = new Vector3(0, 2, -4);
+        var camera = MainCamera();
         var follow = camera.gameObject.AddComponent<CameraFollow>();
         follow.enabled = false; // the third-person controller drives this camera
 

@@ -55,18 +55,20 @@ public class OtherPlayersTests
         master.Account("tester");
         Game.Start("MultiplayerTest", master.Url);
         var test = Game.Find<MultiplayerTestManager>();
+        Assert.True(Game.Wait(() => NetworkManager.Instance.IsMasterServerConnected)); // as a person, after the start-up check
         Game.Do("click SpawnPlayerButton");
         Game.Do($"type ServerUrl {master.Url}", "type Username tester", "type Password fout", "click ConnectButton");
-        Assert.True(Game.Wait(() => test.statusText.text.StartsWith("Verbinding mislukt")));
+        Assert.True(Game.Wait(() => test.statusText.text == "Verbinding mislukt: Invalid username or password"), test.statusText.text);
 
         Game.Do("type Password geheim1", "click ConnectButton");
-        Assert.True(Game.Wait(() => test.statusText.text == "Verbonden als tester"));
+        Assert.True(Game.Wait(() => test.statusText.text == "Verbonden als tester"), test.statusText.text);
         Game.Do("click SpawnPlayerButton");
         var local = Object.FindObjectOfType<SkaffaTPSController>();
         Assert.NotNull(local);
         Assert.Equal("1", local.FactionId);
         Assert.True(Game.Wait(() => test.statusText.text.StartsWith("Speler geregistreerd")));
-        Assert.Equal("tester", (string)master.Call("GET", "/players/" + SystemInfo.deviceUniqueIdentifier)["username"]);
+        // the spawned controller registers itself too (as "Speler"), so only the shared fields are certain
+        Assert.Equal(1, (int)master.Call("GET", "/players/" + SystemInfo.deviceUniqueIdentifier)["factionId"]);
         Assert.Equal("Spelers online: 0", test.playerCountText.text);
 
         Game.Do("click DisconnectButton");

@@ -105,14 +105,15 @@ public sealed class MasterServer
                 HttpListenerContext ctx;
                 try { ctx = await listener.GetContextAsync(); }
                 catch { return; }
-                _ = Task.Run(() => Handle(ctx, healthOnly));
+                _ = Task.Run(() => Handle(ctx, healthOnly ? port : 0));
             }
         });
     }
 
     // ---------------- plumbing ----------------
 
-    private void Handle(HttpListenerContext ctx, bool healthOnly)
+    /// <summary>gamePort: a game server's health address, answered by the master for that game server.</summary>
+    private void Handle(HttpListenerContext ctx, int gamePort)
     {
         int status = 200;
         object body;
@@ -124,9 +125,11 @@ public sealed class MasterServer
             JObject json = raw.TrimStart().StartsWith("{") ? JObject.Parse(raw) : new JObject();
             var query = ctx.Request.QueryString;
             string token = (ctx.Request.Headers["Authorization"] ?? "").Replace("Bearer ", "").Trim();
-            if (healthOnly && path != "/api/v1/health") throw new ApiError(404, "Not found");
+            if (gamePort != 0 && path != "/api/v1/health") throw new ApiError(404, "Not found");
             lock (gate)
             {
+                if (gamePort != 0 && !gameServers.Values.Any(s => (int)s["port"] == gamePort && (string)s["status"] == "running"))
+                    throw new ApiError(503, $"No game server online on port {gamePort}");
                 body = path.StartsWith("/skaffacity/api/")
                     ? Profile(path.Substring("/skaffacity/api/".Length), method, json, query)
                     : Route(path.StartsWith("/api/v1") ? path.Substring(7) : path, method, json, query, token, ctx.Request.RemoteEndPoint);

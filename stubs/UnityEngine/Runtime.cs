@@ -121,6 +121,13 @@ namespace UnityEngine
         public static void DeleteKey(string key) => Values.Remove(key);
         public static void DeleteAll() => Values.Clear();
 
+        /// <summary>The engine's own display settings, kept in the same file as the player does.</summary>
+        internal static void Keep(string key, int value)
+        {
+            SetInt(key, value);
+            Save();
+        }
+
         public static void Save()
         {
             string path = FilePath;
@@ -140,13 +147,17 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
-        public static bool fullScreen { get; set; } = true;
+        public static int width => PlayerPrefs.GetInt("engine.screenWidth", 1920);
+        public static int height => PlayerPrefs.GetInt("engine.screenHeight", 1080);
+        public static bool fullScreen
+        {
+            get => PlayerPrefs.GetInt("engine.fullScreen", 1) == 1;
+            set => PlayerPrefs.Keep("engine.fullScreen", value ? 1 : 0);
+        }
         public static void SetResolution(int w, int h, bool fullscreen)
         {
-            width = w;
-            height = h;
+            PlayerPrefs.Keep("engine.screenWidth", w);
+            PlayerPrefs.Keep("engine.screenHeight", h);
             fullScreen = fullscreen;
             EngineHost.Print($"[screen] resolution {w}x{h}{(fullscreen ? " fullscreen" : " windowed")}");
         }
@@ -154,12 +165,12 @@ namespace UnityEngine
 
     public static class QualitySettings
     {
-        private static int level = 3;
         public static string[] names => new[] { "Very Low", "Low", "Medium", "High", "Very High", "Ultra" };
         public static int vSyncCount { get; set; } = 1;
-        public static int GetQualityLevel() => level;
+        public static int GetQualityLevel() => PlayerPrefs.GetInt("engine.qualityLevel", 3);
         public static void SetQualityLevel(int index) => SetQualityLevel(index, true);
-        public static void SetQualityLevel(int index, bool applyExpensiveChanges) => level = Mathf.Clamp(index, 0, names.Length - 1);
+        public static void SetQualityLevel(int index, bool applyExpensiveChanges) =>
+            PlayerPrefs.Keep("engine.qualityLevel", Mathf.Clamp(index, 0, names.Length - 1));
     }
 
     public static class AudioListener

@@ -27,6 +27,11 @@ public class MainMenuTests
         Assert.Equal("Backend: ✗ | GameServer: ✗", menu.connectionStatusText.text);
 
         menu = Menu(master);
+        Assert.Equal("Backend: ✓ | GameServer: ✗", menu.connectionStatusText.text); // no game server online there yet
+        master.Call("POST", "/servers/register", new { serverId = "city-1", ipAddress = "127.0.0.1", port = master.GameHealthPort });
+        menu.connectionStatusText.text = "";
+        Game.Do("click TestConnectionButton");
+        Assert.True(Game.Wait(() => menu.connectionStatusText.text.StartsWith("Backend")));
         Assert.Equal("Backend: ✓ | GameServer: ✓", menu.connectionStatusText.text);
         Assert.Equal("http://127.0.0.1", PlayerPrefs.GetString("BackendServerAddress"));
     }
@@ -121,5 +126,7 @@ public class MainMenuTests
         Game.Start("SkaffaCity", master.Url, "session-device");
         Assert.True(Game.Logged("[GameManager] Loaded player info: terug (ID: 1)"));
         Assert.Equal("terug", GameManager.GetPlayerUsername());
+        Assert.True(Game.Logged("ExampleBalance: SKAFF Saldo: 100")); // the kept token authenticates the first call
+        Assert.False(EngineHost.OutputContains("-> 401"));
     }
 }

@@ -64,13 +64,18 @@ public class StartTests
         Assert.False(Screen.fullScreen);
         Assert.Equal("Applied!", Game.Find<MainMenuManager>().applySettingsButton.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
 
-        QualitySettings.SetQualityLevel(4);
         Game.Start("MainMenu", device: "options-device");
         Assert.Equal(0.4f, PlayerPrefs.GetFloat("MusicVolume"), 3);
-        Assert.Equal(1, QualitySettings.GetQualityLevel());
         Assert.Equal(0.3f, AudioListener.volume, 3);
         Game.Do("click OptionsButton");
-        Assert.Equal(0.3f, Game.Find<MainMenuManager>().masterVolumeSlider.value, 3);
+        var menu = Game.Find<MainMenuManager>();
+        Assert.Equal(0.3f, menu.masterVolumeSlider.value, 3);
+        Assert.Equal(1, menu.qualityDropdown.value);
+        Assert.Equal(4, menu.resolutionDropdown.value);
+        Assert.False(menu.fullscreenToggle.isOn);
+        Game.Do("click ApplySettingsButton");
+        Assert.Equal(1, PlayerPrefs.GetInt("QualityLevel"));
+        Assert.Equal(1280, Screen.width);
     }
 
     [Fact]

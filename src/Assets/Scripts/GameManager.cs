@@ -137,6 +137,7 @@ public class GameManager : MonoBehaviour
             
             // Configure TCP/Game server connection 
             NetworkManager.Instance.SetGameServerUrl(gameServerAddress, gameServerPort);
+            NetworkManager.Instance.SetAuthToken(AuthToken);
             
             if (debugMode)
             {

@@ -46,6 +46,16 @@ public class StartTests
         Game.Do("press Escape");
         Assert.False(MiningManager.Instance.miningUI.activeSelf);
         Assert.False(wars.territoryMapUI.activeSelf);
+
+        // back to the menu and Play again: the second visit's keys open its own panels
+        GameManager.SetPlayerInfo("1", "terug");
+        Game.Do("call GameScene ReturnToMainMenu");
+        Game.Do("click PlayButton");
+        Assert.True(Game.Wait(() => Object.FindObjectsOfType<GameScenePrefab>().Any(s => s.IsInitialized())));
+        var scene = Game.Find<GameScenePrefab>();
+        Game.Do("press M", "press F");
+        Assert.True(scene.miningUI.activeSelf);
+        Assert.True(scene.factionUI.activeSelf);
     }
 
     [Fact]

@@ -524,7 +524,7 @@ public class SkaffaTPSController : MonoBehaviour
     {
         isGrounded = Physics.CheckSphere(
                 transform.position + Vector3.down * 0.1f,
-                OBSTACLE_CHECK_DISTANCE, Physics.AllLayers, QueryTriggerInteraction.Ignore);
+                OBSTACLE_CHECK_DISTANCE, ~(1 << gameObject.layer), QueryTriggerInteraction.Ignore);
 
         // LET OP: velocity.y moet **altijd** naar beneden getrokken worden
         // wanneer we niet op de grond staan.

@@ -42,6 +42,7 @@ public class CityControlsTests
         Game.Do("press Space");
         for (int i = 0; i < 120; i++)
         {
+            if (i == 15) Game.Do("press Space"); // in the air: no second jump
             EngineHost.RunFrames(1);
             highest = Mathf.Max(highest, tps.transform.position.y);
         }

@@ -599,6 +599,9 @@ public sealed class MasterServer
         var item = Item(Int(json, "item_id"));
         int quantity = Int(json, "quantity");
         if (quantity <= 0) throw new ApiError(400, "Quantity must be positive");
+        int held = transactions.Where(t => (long)t["player_id"] == (long)me["id"] && (int)t["item_id"] == (int)item["id"])
+            .Sum(t => (string)t["transaction_type"] == "buy" ? (int)t["quantity"] : -(int)t["quantity"]);
+        if (held < quantity) throw new ApiError(400, $"You hold only {held}x {item["name"]}");
         int price = (int)item["price"] / 2;
         me["skaff"] = (long)me["skaff"] + price * quantity;
         if ((int)item["stock_quantity"] >= 0) item["stock_quantity"] = (int)item["stock_quantity"] + quantity;

@@ -107,23 +107,26 @@ public class CityServerTests
         Game.Do("press B");
         Assert.True(Game.Wait(() => shop.AvailableItems.Count == 5 && shop.Categories.Count == 5));
 
-        shop.SellItem(2, 2);
-        Assert.True(Game.Logged("Sold 2x Medkit for 40 SKAFF"));
-        Assert.True(Game.Wait(() => (long)Profile(master, tps.GetPlayerId())["skaff"] == 40));
-        shop.BuyItem(2, 1);
-        Assert.True(Game.Logged("Purchased 1x Medkit for 40 SKAFF"));
-        Assert.True(Game.Wait(() => (long)Profile(master, tps.GetPlayerId())["skaff"] == 0));
-        Assert.True(Game.Wait(() => shop.AvailableItems.First(i => i.id == 2).stock_quantity == 11));
+        shop.SellItem(2, 1);
+        Assert.True(Game.Logged("Network error selling item: You hold only 0x Medkit")); // none held
+        EconomyManager.AddSKAFF(tps.GetPlayerId(), 80);
+        Assert.True(Game.Wait(() => (long)Profile(master, tps.GetPlayerId())["skaff"] == 80));
+        shop.BuyItem(2, 2);
+        Assert.True(Game.Logged("Purchased 2x Medkit for 80 SKAFF"));
+        Assert.True(Game.Wait(() => shop.AvailableItems.First(i => i.id == 2).stock_quantity == 8));
+        shop.SellItem(2, 1);
+        Assert.True(Game.Logged("Sold 1x Medkit for 20 SKAFF"));
+        Assert.True(Game.Wait(() => (long)Profile(master, tps.GetPlayerId())["skaff"] == 20));
 
-        shop.BuyItem(1, 1);
-        Assert.True(Game.Logged("Not enough SKAFF. Need 15"));
+        shop.BuyItem(1, 2);
+        Assert.True(Game.Logged("Not enough SKAFF. Need 30"));
         Assert.False(shop.CanBuyItem(4)); // sold out
         Assert.False(shop.CanBuyItem(5)); // not available
 
         shop.LoadTransactionHistory();
         Assert.True(Game.Wait(() => shop.TransactionHistory.Count == 2));
-        Assert.Equal("buy", shop.TransactionHistory[0].transaction_type);
-        Assert.Equal("sell", shop.TransactionHistory[1].transaction_type);
+        Assert.Equal("sell", shop.TransactionHistory[0].transaction_type);
+        Assert.Equal("buy", shop.TransactionHistory[1].transaction_type);
         Assert.Equal("Medkit", Assert.Single(shop.SearchItems("HEALTH")).name);
         Assert.Equal(5, shop.SearchItems("").Count);
 

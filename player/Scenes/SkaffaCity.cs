@@ -117,9 +117,11 @@ public static class SkaffaCityScene
         var model = Obj("Model", prefab.transform);
         model.tag = "FactionColored";
         model.AddComponent<MeshRenderer>();
-        Obj("Username", prefab.transform).AddComponent<TextMesh>();
-        var bar = Obj("HealthBar", prefab.transform);
-        Obj("Fill", bar.transform).AddComponent<MeshRenderer>();
+        var avatar = prefab.AddComponent<NetworkPlayer>();
+        avatar.playerModel = model;
+        avatar.usernameText = Obj("Username", prefab.transform).AddComponent<TextMesh>();
+        avatar.healthBar = Obj("HealthBar", prefab.transform);
+        Obj("Fill", avatar.healthBar.transform).AddComponent<MeshRenderer>();
         prefab.AddComponent<CapsuleCollider>().center = new Vector3(0, 1, 0);
         return EngineHost.MakePrefab(prefab);
     }

@@ -12,17 +12,22 @@ public class OtherPlayersTests
     public void PlayerSyncManager_AnotherPlayerAppearsMovesTakesItsFactionAndLeaves()
     {
         using var master = new Master(offlineAfter: 2);
-        Game.City(master, "waarnemer");
+        string me = Game.City(master, "waarnemer").GetPlayerId();
         Other(master, 3f);
         NetworkPlayer remote = null;
         Assert.True(Game.Wait(() => (remote = Object.FindObjectsOfType<NetworkPlayer>().FirstOrDefault(p => p.playerId == "other-1")) != null));
         Assert.Equal("buurman", remote.username);
-        Assert.Equal(1, remote.factionId);
+        Assert.Equal("buurman", remote.usernameText.text); // the prefab's label, colour and health bar
+        Assert.True(remote.healthBar.activeSelf);
+        Assert.True(FactionManager.AreEnemies("other-1", me));
+        EngineHost.RunFor(1.5f);
+        Assert.Empty(Object.FindObjectsOfType<NetworkSyncManager>()); // the avatar starts no player sync of its own
 
         master.Call("POST", "/players/position", new { id = "other-1", position = new[] { 9f, 0f, 5f }, rotation = new[] { 0f, 0f, 0f } });
-        master.Call("POST", "/players/attributes", new { id = "other-1", health = 60, factionId = 3 });
+        master.Call("POST", "/players/attributes", new { id = "other-1", health = 60, factionId = FactionManager.GetFaction(me) });
         Assert.True(Game.Wait(() => Vector3.Distance(remote.transform.position, new Vector3(9, 0, 5)) < 0.1f));
-        Assert.Equal(3, remote.factionId);
+        Assert.Equal(FactionManager.GetFaction(me), remote.factionId);
+        Assert.False(FactionManager.AreEnemies("other-1", me));
 
         Assert.True(Game.Wait(() => remote == null, 8)); // no longer heard of: gone
     }
@@ -43,6 +48,8 @@ public class OtherPlayersTests
         master.Call("POST", "/players/position", new { id = "other-1", position = new[] { -4f, 0f, 1f }, rotation = new[] { 0f, 0f, 0f } });
         master.Call("POST", "/players/attributes", new { id = "other-1", health = 60, factionId = 4 });
         Assert.True(Game.Wait(() => Vector3.Distance(remote.transform.position, new Vector3(-4, 0, 1)) < 0.1f && remote.factionId == 4));
+        EngineHost.RunFor(0.5f);
+        Assert.True(Vector3.Distance(remote.transform.position, new Vector3(-4, 0, 1)) < 0.1f); // stays where the other player is
 
         Assert.True(Game.Wait(() => sync.GetPlayerCount() == 0, 8));
         Assert.True(EngineHost.OutputContains("[NetworkSync] Speler verwijderd: NetworkPlayer_buurman_other-1"));
@@ -51,7 +58,7 @@ public class OtherPlayersTests
     [Fact]
     public void MultiplayerTestManager_ConnectSpawnDisconnect()
     {
-        using var master = new Master();
+        using var master = new Master(offlineAfter: 60);
         master.Account("tester");
         Game.Start("MultiplayerTest", master.Url);
         var test = Game.Find<MultiplayerTestManager>();
@@ -67,13 +74,19 @@ public class OtherPlayersTests
         Assert.NotNull(local);
         Assert.Equal("1", local.FactionId);
         Assert.True(Game.Wait(() => test.statusText.text.StartsWith("Speler geregistreerd")));
-        // the spawned controller registers itself too (as "Speler"), so only the shared fields are certain
-        Assert.Equal(1, (int)master.Call("GET", "/players/" + SystemInfo.deviceUniqueIdentifier)["factionId"]);
+        Assert.True(Game.Logged("[TPS] Speler succesvol geregistreerd bij server."));
+        var registered = master.Call("GET", "/players/" + SystemInfo.deviceUniqueIdentifier);
+        Assert.Equal(1, (int)registered["factionId"]);
+        Assert.Equal("tester", (string)registered["username"]);
         Assert.Equal("Spelers online: 0", test.playerCountText.text);
+        Other(master, 2f);
+        Assert.True(Game.Wait(() => test.playerCountText.text == "Spelers online: 1"));
 
         Game.Do("click DisconnectButton");
         Assert.Equal("Verbinding verbroken", test.statusText.text);
         Assert.Null(Object.FindObjectOfType<SkaffaTPSController>());
+        EngineHost.RunFor(2f);
+        Assert.Empty(Object.FindObjectsOfType<NetworkPlayer>()); // the other player stays gone
         Assert.True(test.connectButton.interactable);
     }
 

@@ -70,7 +70,7 @@ public class NetworkPlayer : MonoBehaviour
     
     void Start()
     {
-        syncManager = NetworkSyncManager.Instance;
+        syncManager = FindObjectOfType<NetworkSyncManager>();
         isInitialized = true;
     }
     
@@ -114,6 +114,7 @@ public class NetworkPlayer : MonoBehaviour
         if (factionId != newFactionId)
         {
             factionId = newFactionId;
+            FactionManager.SetFaction(playerId, newFactionId);
             UpdateFactionVisuals();
         }
     }

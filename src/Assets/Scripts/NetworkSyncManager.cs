@@ -99,7 +99,7 @@ public class NetworkSyncManager : MonoBehaviour
         while (true)
         {
             // Haal alle spelers op van de server
-            if (networkManager != null)
+            if (networkManager != null && enabled)
             {
                 networkManager.GetAllPlayers(false, localPlayerId, HandlePlayersResponse);
             }
@@ -179,8 +179,9 @@ public class NetworkSyncManager : MonoBehaviour
                 playerObj.name = $"NetworkPlayer_{username}_{playerId}";
                 
                 // Voeg NetworkPlayer component toe
-                NetworkPlayer netPlayer = playerObj.AddComponent<NetworkPlayer>();
-                netPlayer.Initialize(playerId, username, factionId);
+                NetworkPlayer netPlayer = playerObj.GetComponent<NetworkPlayer>();
+                if (netPlayer == null) netPlayer = playerObj.AddComponent<NetworkPlayer>();
+                netPlayer.Initialize(playerId, username, position, Quaternion.Euler(0, rotation.y, 0), (int)health, 100, factionId);
                 
                 // Gezondheid instellen
                 Health healthComponent = playerObj.GetComponent<Health>();
@@ -202,8 +203,7 @@ public class NetworkSyncManager : MonoBehaviour
         else
         {
             // Update bestaande speler
-            playerObj.transform.position = position;
-            playerObj.transform.rotation = Quaternion.Euler(0, rotation.y, 0);
+            playerObj.GetComponent<NetworkPlayer>().UpdatePosition(position, Quaternion.Euler(0, rotation.y, 0), 0.2f);
             
             // Update gezondheid
             Health healthComponent = playerObj.GetComponent<Health>();

@@ -204,6 +204,7 @@ public class MultiplayerTestManager : MonoBehaviour
         {
             skaffaController.PlayerId = SystemInfo.deviceUniqueIdentifier;
             skaffaController.FactionId = "1"; // Default faction
+            skaffaController.username = usernameInput.text;
         }
         
         // Register with server

@@ -216,7 +216,8 @@ public class PlayerSyncManager : MonoBehaviour
                 {
                     // Maak een nieuwe NetworkPlayer object
                     GameObject playerModel = Instantiate(playerModelPrefab, position, rotation);
-                    NetworkPlayer networkPlayer = playerModel.AddComponent<NetworkPlayer>();
+                    NetworkPlayer networkPlayer = playerModel.GetComponent<NetworkPlayer>();
+                    if (networkPlayer == null) networkPlayer = playerModel.AddComponent<NetworkPlayer>();
                     networkPlayer.Initialize(id, 
                         playerData.ContainsKey("username") ? playerData["username"].ToString() : "Unnamed Player",
                         position, rotation, 

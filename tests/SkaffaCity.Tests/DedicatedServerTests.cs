@@ -70,6 +70,10 @@ public class DedicatedServerTests
         Assert.True(Game.Logged("✅ Configuration loaded from API:"));
         Assert.True(Game.Logged("[SERVER_NET] ✅ Registration successful: Server registered"));
         Assert.True(Game.Wait(() => master.Call("POST", "/client/connectmaster")["data"]["availableServers"].Any(s => (string)s["id"] == "city-t" && (int)s["port"] == port)));
+        int ticks = server.GetServerStatus().tickCount;
+        EngineHost.RunFor(2f);
+        Assert.InRange(server.GetServerStatus().tickCount - ticks, 34, 46); // the config's 20 Hz
+        lock (EngineHost.Output) Assert.Single(EngineHost.Output, l => l.EndsWith("[SERVER] ✅ Successfully registered with master server"));
 
         Assert.True(Game.Logged("📊 Server Stats - Players: 0/50", 8));
         master.Call("POST", "/internal/servers/unregister", new { serverId = "city-t" });
@@ -154,6 +158,12 @@ public class DedicatedServerTests
         Assert.False(late.IsConnected());
 
         var players = (IDictionary)typeof(SkaffaCityServer).GetField("connectedPlayers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(server);
+        var ping = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new GamePacket { type = "PING", playerId = "ghost" }));
+        ghost.Send(ping, ping.Length, new IPEndPoint(IPAddress.Loopback, port));
+        System.Threading.Thread.Sleep(300); // the ping waits in the server's queue
+        ((ServerPlayer)players["ghost"]).lastSeen = Time.realtimeSinceStartup - 31f;
+        EngineHost.RunFor(0.5f);
+        Assert.Equal(1, server.GetPlayerCount()); // a pinging player stays
         ((ServerPlayer)players["ghost"]).lastSeen = Time.realtimeSinceStartup - 31f;
         Assert.True(Game.Wait(() => server.GetPlayerCount() == 0));
         Assert.True(EngineHost.OutputContains("Player timed out: Spook (ghost)"));

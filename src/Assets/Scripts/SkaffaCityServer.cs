@@ -78,8 +78,7 @@ public class SkaffaCityServer : MonoBehaviour
         // FIRST: Load configuration from API
         LoadConfigurationFromAPI();
         
-        // THEN: Start the server
-        StartServer();
+        // THEN: Start the server (once the configuration has loaded, see LoadConfigFromAPI)
     }
     
     /// <summary>
@@ -246,8 +245,8 @@ public class SkaffaCityServer : MonoBehaviour
             }
         }
         
-        // Register with master server using the updated config
-        StartCoroutine(RegisterWithMasterServer());
+        // Start the server (it registers with the master server) using the updated config
+        StartServer();
     }
     
     /// <summary>
@@ -664,6 +663,10 @@ public class SkaffaCityServer : MonoBehaviour
             type = "PONG",
             data = packet.data
         });
+        
+        // A ping from a connected player keeps it alive
+        if (connectedPlayers.ContainsKey(packet.playerId))
+            connectedPlayers[packet.playerId].lastSeen = Time.realtimeSinceStartup;
     }
     
     /// <summary>

@@ -181,7 +181,7 @@ public class NetworkSyncManager : MonoBehaviour
                 // Voeg NetworkPlayer component toe
                 NetworkPlayer netPlayer = playerObj.GetComponent<NetworkPlayer>();
                 if (netPlayer == null) netPlayer = playerObj.AddComponent<NetworkPlayer>();
-                netPlayer.Initialize(playerId, username, position, Quaternion.Euler(0, rotation.y, 0), (int)health, 100, factionId);
+                netPlayer.Initialize(playerId, username, position, Quaternion.Euler(0, rotation.y, 0), (int)health, ParseInt(playerData, "maxHealth", 100), factionId);
                 
                 // Gezondheid instellen
                 Health healthComponent = playerObj.GetComponent<Health>();

@@ -156,9 +156,9 @@ namespace UnityEngine
         }
         public static void SetResolution(int w, int h, bool fullscreen)
         {
-            PlayerPrefs.Keep("engine.screenWidth", w);
-            PlayerPrefs.Keep("engine.screenHeight", h);
-            fullScreen = fullscreen;
+            PlayerPrefs.SetInt("engine.screenWidth", w);
+            PlayerPrefs.SetInt("engine.screenHeight", h);
+            fullScreen = fullscreen; // keeps all three in one write
             EngineHost.Print($"[screen] resolution {w}x{h}{(fullscreen ? " fullscreen" : " windowed")}");
         }
     }

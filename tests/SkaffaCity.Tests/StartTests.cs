@@ -77,6 +77,7 @@ public class StartTests
         Game.Start("MainMenu", device: "options-device");
         Assert.Equal(0.4f, PlayerPrefs.GetFloat("MusicVolume"), 3);
         Assert.Equal(0.3f, AudioListener.volume, 3);
+        Assert.Equal(1, QualitySettings.GetQualityLevel());
         Game.Do("click OptionsButton");
         var menu = Game.Find<MainMenuManager>();
         Assert.Equal(0.3f, menu.masterVolumeSlider.value, 3);

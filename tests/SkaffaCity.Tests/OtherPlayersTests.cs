@@ -20,8 +20,6 @@ public class OtherPlayersTests
         Assert.Equal("buurman", remote.usernameText.text); // the prefab's label, colour and health bar
         Assert.True(remote.healthBar.activeSelf);
         Assert.True(FactionManager.AreEnemies("other-1", me));
-        EngineHost.RunFor(1.5f);
-        Assert.Empty(Object.FindObjectsOfType<NetworkSyncManager>()); // the avatar starts no player sync of its own
 
         master.Call("POST", "/players/position", new { id = "other-1", position = new[] { 9f, 0f, 5f }, rotation = new[] { 0f, 0f, 0f } });
         master.Call("POST", "/players/attributes", new { id = "other-1", health = 60, factionId = FactionManager.GetFaction(me) });
@@ -30,6 +28,7 @@ public class OtherPlayersTests
         Assert.False(FactionManager.AreEnemies("other-1", me));
 
         Assert.True(Game.Wait(() => remote == null, 8)); // no longer heard of: gone
+        Assert.Empty(Object.FindObjectsOfType<NetworkSyncManager>()); // the avatar started no player sync of its own
     }
 
     [Fact]

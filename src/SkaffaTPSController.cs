@@ -168,6 +168,7 @@ public class SkaffaTPSController : MonoBehaviour
         controller = GetComponent<CharacterController>();
         healthComponent = GetComponent<Health>();
         playerId = SystemInfo.deviceUniqueIdentifier;  // Gebruik hardware ID
+        username = PlayerPrefs.GetString("SavedUsername", username);  // Ingelogde naam, anders "Speler"
         
         // Get network manager reference
         networkManager = SkaffaCityNetworkManager.Instance;

@@ -100,6 +100,9 @@ public class MainMenuTests
         Assert.True(Game.Logged("Game ready to play!"));
         Assert.True(Game.Logged("[GameScenePrefab] Player controller initialized for player: 1"));
         Assert.Equal("stad", GameManager.GetPlayerDisplayName());
+        Assert.True(Game.Logged("[TPS] Speler succesvol geregistreerd bij server.") && Game.Logged("[PlayerSyncManager] Speler geregistreerd bij server"));
+        Assert.Equal("stad", Game.Find<SkaffaTPSController>().username); // the name the controller registers with
+        Assert.Equal("stad", (string)master.Call("GET", "/players/" + SystemInfo.deviceUniqueIdentifier)["username"]);
 
         Game.Do("pause", "resume");
         EngineHost.RunFor(1f);

@@ -87,7 +87,14 @@ public class UDPGameClient : MonoBehaviour
         
         // Create UDP client
         udpClient = new UdpClient();
-        serverEndPoint = new IPEndPoint(IPAddress.Parse(ResolveHostname(gameServerAddress)), gameServerPort);
+        if (!IPAddress.TryParse(ResolveHostname(gameServerAddress), out IPAddress serverAddress))
+        {
+            LogError($"❌ Onbekend server adres: {gameServerAddress}");
+            isConnecting = false;
+            Disconnect();
+            yield break;
+        }
+        serverEndPoint = new IPEndPoint(serverAddress, gameServerPort);
         
         // Start listening for responses
         StartCoroutine(ReceivePackets());

@@ -54,6 +54,8 @@ public class DedicatedServerTests
         Assert.True(Game.Wait(() => server.GetServerStatus().isRunning));
         Assert.Equal(port, server.GetServerStatus().port);
         Assert.Throws<SocketException>(() => new UdpClient(new IPEndPoint(IPAddress.Any, port)));
+        EngineHost.Broadcast("OnApplicationFocus", false);
+        Assert.True(server.GetServerStatus().isRunning); // a headless server keeps running without focus
 
         Game.Start("MainMenu", master.Url);
         Assert.True(EngineHost.OutputContains("🎮 Client mode - server launcher disabled"));
@@ -105,7 +107,9 @@ public class DedicatedServerTests
         UDPGameClient.OnChatMessage += onChat;
         try
         {
-            anna.ConnectToServer("127.0.0.1", port);
+            anna.ConnectToServer("onbekend.invalid", port);
+            Assert.True(Game.Logged("[UDPGameClient] ❌ Onbekend server adres: onbekend.invalid") && Game.Logged("✅ UDP Server started"));
+            anna.ConnectToServer("127.0.0.1", port); // a typo does not block the next try
             Assert.True(Game.Wait(() => anna.IsConnected()));
             bram.ConnectToServer("127.0.0.1", port);
             Assert.True(Game.Wait(() => bram.IsConnected()));
@@ -115,6 +119,29 @@ public class DedicatedServerTests
 
             bram.transform.position = new Vector3(12, 0, -3);
             Assert.True(Game.Wait(() => anna.GetRemotePlayers()["pB"].position == new Vector3(12, 0, -3)));
+
+            // another host that sends with their ids can neither take over, move, speak for nor remove them
+            using (var other = new UdpClient(0))
+            {
+                foreach (var packet in new[]
+                {
+                    new GamePacket { type = "PLAYER_JOIN", playerId = "pA", data = new Dictionary<string, object> { ["username"] = "Spook" } },
+                    new GamePacket { type = "PLAYER_MOVE", playerId = "pB", data = new Dictionary<string, object> { ["position"] = new { x = 50, y = 0, z = 50 } } },
+                    new GamePacket { type = "CHAT_MESSAGE", playerId = "pB", data = new Dictionary<string, object> { ["message"] = "nep" } },
+                    new GamePacket { type = "PLAYER_LEAVE", playerId = "pB" }
+                })
+                {
+                    byte[] bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(packet));
+                    other.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, port));
+                }
+                EngineHost.RunFor(0.5f);
+                var reply = new IPEndPoint(IPAddress.Any, 0);
+                other.Client.ReceiveTimeout = 1000;
+                Assert.Contains("JOIN_REJECTED", Encoding.UTF8.GetString(other.Receive(ref reply)));
+            }
+            Assert.Equal(new Vector3(12, 0, -3), anna.GetRemotePlayers()["pB"].position);
+            Assert.True(bram.GetRemotePlayers().ContainsKey("pA") && anna.IsConnected());
+            Assert.DoesNotContain("Bram: nep", chat);
 
             bram.SendPacket(new GamePacket { type = "PLAYER_ACTION", playerId = "pB", data = new Dictionary<string, object> { ["action"] = "wave" } });
             Assert.True(Game.Logged("[UDPGameClient] Unknown packet type: PLAYER_ACTION")); // passed on to the others

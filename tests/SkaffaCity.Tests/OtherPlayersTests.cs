@@ -47,8 +47,17 @@ public class OtherPlayersTests
         master.Call("POST", "/players/position", new { id = "other-1", position = new[] { -4f, 0f, 1f }, rotation = new[] { 0f, 0f, 0f } });
         master.Call("POST", "/players/attributes", new { id = "other-1", health = 60, factionId = 4 });
         Assert.True(Game.Wait(() => Vector3.Distance(remote.transform.position, new Vector3(-4, 0, 1)) < 0.1f && remote.factionId == 4));
+        Assert.Equal(4, FactionManager.GetFaction("other-1"));
         EngineHost.RunFor(0.5f);
         Assert.True(Vector3.Distance(remote.transform.position, new Vector3(-4, 0, 1)) < 0.1f); // stays where the other player is
+
+        // out of view range it is hidden, and shown again once it comes back
+        EngineHost.SetField(sync, "localPlayerTransform", new GameObject("Me").transform);
+        sync.maxViewDistance = 10f;
+        master.Call("POST", "/players/position", new { id = "other-1", position = new[] { 40f, 0f, 0f }, rotation = new[] { 0f, 0f, 0f } });
+        Assert.True(Game.Wait(() => !remote.gameObject.activeSelf));
+        master.Call("POST", "/players/position", new { id = "other-1", position = new[] { 3f, 0f, 0f }, rotation = new[] { 0f, 0f, 0f } });
+        Assert.True(Game.Wait(() => remote.gameObject.activeSelf, 4));
 
         Assert.True(Game.Wait(() => sync.GetPlayerCount() == 0, 8));
         Assert.True(EngineHost.OutputContains("[NetworkSync] Speler verwijderd: NetworkPlayer_buurman_other-1"));

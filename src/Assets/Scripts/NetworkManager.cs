@@ -421,8 +421,8 @@ public class NetworkManager : MonoBehaviour
                 break;
         }
 
-        // Headers toevoegen
-        if (!string.IsNullOrEmpty(authToken))
+        // Headers toevoegen (het master token gaat alleen naar de master server)
+        if (!string.IsNullOrEmpty(authToken) && !request.IsCurrentGameServerCall)
         {
             webRequest.SetRequestHeader("Authorization", "Bearer " + authToken);
         }
@@ -525,7 +525,7 @@ public class NetworkManager : MonoBehaviour
 
     public void ConnectToGameServer()
     {
-        if (string.IsNullOrEmpty(gameServerAddress))
+        if (string.IsNullOrEmpty(currentGameServerAddress))
         {
             LogError("Game server address niet ingesteld");
             return;

@@ -204,6 +204,7 @@ public class NetworkSyncManager : MonoBehaviour
         {
             // Update bestaande speler
             playerObj.GetComponent<NetworkPlayer>().UpdatePosition(position, Quaternion.Euler(0, rotation.y, 0), 0.2f);
+            if (!playerObj.activeSelf) playerObj.transform.position = position; // verborgen spelers interpoleren niet
             
             // Update gezondheid
             Health healthComponent = playerObj.GetComponent<Health>();
@@ -216,7 +217,7 @@ public class NetworkSyncManager : MonoBehaviour
             NetworkPlayer netPlayer = playerObj.GetComponent<NetworkPlayer>();
             if (netPlayer != null)
             {
-                netPlayer.factionId = factionId;
+                netPlayer.UpdateFaction(factionId);
                 netPlayer.username = username;
             }
         }

@@ -437,9 +437,9 @@ public class SkaffaCityServer : MonoBehaviour
     /// </summary>
     private void ReceivePackets()
     {
-        try
+        while (isRunning)
         {
-            while (isRunning)
+            try
             {
                 IPEndPoint clientEndPoint = new IPEndPoint(IPAddress.Any, 0);
                 byte[] data = udpServer.Receive(ref clientEndPoint);
@@ -453,12 +453,12 @@ public class SkaffaCityServer : MonoBehaviour
                     });
                 }
             }
-        }
-        catch (Exception e)
-        {
-            if (isRunning)
+            catch (Exception e)
             {
-                LogError($"Receive thread error: {e.Message}");
+                if (isRunning)
+                {
+                    LogError($"Receive thread error: {e.Message}");
+                }
             }
         }
     }
@@ -500,7 +500,7 @@ public class SkaffaCityServer : MonoBehaviour
                     break;
                     
                 case "CHAT_MESSAGE":
-                    HandleChatMessage(packet);
+                    HandleChatMessage(packet, clientKey);
                     break;
                     
                 default:
@@ -534,6 +534,19 @@ public class SkaffaCityServer : MonoBehaviour
         
         string playerId = packet.playerId;
         string username = packet.data?["username"]?.ToString() ?? "Unknown";
+        
+        // An id that another client holds stays with that client
+        if (connectedPlayers.TryGetValue(playerId, out var existingPlayer) && existingPlayer.clientKey != clientKey)
+        {
+            SendPacket(clientEndPoint, new GamePacket
+            {
+                type = "JOIN_REJECTED",
+                data = new Dictionary<string, object> { 
+                    ["reason"] = "Player is already connected"
+                }
+            });
+            return;
+        }
         
         // Create server-side player
         var serverPlayer = new ServerPlayer
@@ -585,7 +598,7 @@ public class SkaffaCityServer : MonoBehaviour
     /// </summary>
     private void HandlePlayerMove(GamePacket packet, string clientKey)
     {
-        if (!connectedPlayers.ContainsKey(packet.playerId)) return;
+        if (!connectedPlayers.ContainsKey(packet.playerId) || connectedPlayers[packet.playerId].clientKey != clientKey) return;
         
         var player = connectedPlayers[packet.playerId];
         player.lastSeen = Time.realtimeSinceStartup;
@@ -629,7 +642,7 @@ public class SkaffaCityServer : MonoBehaviour
     /// </summary>
     private void HandlePlayerAction(GamePacket packet, string clientKey)
     {
-        if (!connectedPlayers.ContainsKey(packet.playerId)) return;
+        if (!connectedPlayers.ContainsKey(packet.playerId) || connectedPlayers[packet.playerId].clientKey != clientKey) return;
         
         var player = connectedPlayers[packet.playerId];
         player.lastSeen = Time.realtimeSinceStartup;
@@ -641,9 +654,9 @@ public class SkaffaCityServer : MonoBehaviour
     /// <summary>
     /// Pass chat messages on to all players, with the sender's name
     /// </summary>
-    private void HandleChatMessage(GamePacket packet)
+    private void HandleChatMessage(GamePacket packet, string clientKey)
     {
-        if (!connectedPlayers.ContainsKey(packet.playerId) || packet.data == null) return;
+        if (!connectedPlayers.ContainsKey(packet.playerId) || connectedPlayers[packet.playerId].clientKey != clientKey || packet.data == null) return;
         
         var player = connectedPlayers[packet.playerId];
         player.lastSeen = Time.realtimeSinceStartup;
@@ -665,7 +678,7 @@ public class SkaffaCityServer : MonoBehaviour
         });
         
         // A ping from a connected player keeps it alive
-        if (connectedPlayers.ContainsKey(packet.playerId))
+        if (connectedPlayers.ContainsKey(packet.playerId) && connectedPlayers[packet.playerId].clientKey == clientEndPoint.ToString())
             connectedPlayers[packet.playerId].lastSeen = Time.realtimeSinceStartup;
     }
     
@@ -674,7 +687,7 @@ public class SkaffaCityServer : MonoBehaviour
     /// </summary>
     private void HandlePlayerLeave(GamePacket packet, string clientKey)
     {
-        if (connectedPlayers.ContainsKey(packet.playerId))
+        if (connectedPlayers.ContainsKey(packet.playerId) && connectedPlayers[packet.playerId].clientKey == clientKey)
         {
             var player = connectedPlayers[packet.playerId];
             connectedPlayers.Remove(packet.playerId);
@@ -917,7 +930,7 @@ public class SkaffaCityServer : MonoBehaviour
     
     void OnApplicationFocus(bool hasFocus)
     {
-        if (!hasFocus && headlessMode)
+        if (!hasFocus && !headlessMode)
         {
             StopServer();
         }

@@ -467,7 +467,7 @@ public class PlayerWeapon : MonoBehaviour
 
         while (remainingBurst > 0 && currentAmmo > 0 && canShoot)
         {
-            FireWeapon();
+            TryFireWeapon();
             remainingBurst--;
 
             if (remainingBurst > 0)

@@ -726,7 +726,9 @@ public class SkaffaTPSController : MonoBehaviour
             return;
         }
         Transform sp = spawnPoints[UnityEngine.Random.Range(0, spawnPoints.Length)];
+        controller.enabled = false; // anders zet de CharacterController zijn eigen positie terug
         transform.position = sp.position;
+        controller.enabled = true;
         velocity = Vector3.zero;
         
         // Reset health

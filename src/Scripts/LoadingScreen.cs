@@ -24,6 +24,7 @@ public class LoadingScreen : MonoBehaviour
     private CanvasGroup canvasGroup;
     private bool isVisible = false;
     private Coroutine rotationCoroutine;
+    private Coroutine fadeCoroutine;
 
     void Awake()
     {
@@ -81,6 +82,7 @@ public class LoadingScreen : MonoBehaviour
         if (isVisible == visible) return;
         
         isVisible = visible;
+        if (fadeCoroutine != null) StopCoroutine(fadeCoroutine);
         
         if (immediate)
         {
@@ -91,7 +93,8 @@ public class LoadingScreen : MonoBehaviour
         }
         else
         {
-            StartCoroutine(FadeCoroutine(visible));
+            if (visible) gameObject.SetActive(true); // a coroutine only starts on an active object
+            fadeCoroutine = StartCoroutine(FadeCoroutine(visible));
         }
 
         // Control icon rotation

@@ -185,6 +185,11 @@ public class CityServerTests
         Assert.True(Game.Wait(() => (long)Profile(master, "wallet-1")["skaff"] == 30));
         Assert.True(EconomyManager.HasEnoughSKAFF("wallet-1", 30));
         Assert.False(EconomyManager.HasEnoughSKAFF("wallet-1", 31));
+        var cacheTimes = (System.Collections.Generic.Dictionary<string, float>)typeof(EconomyManager).GetField("lastCacheUpdate", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+        cacheTimes["wallet-1"] = Time.time - 11f; // the balance was last seen eleven seconds ago
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        Assert.True(EconomyManager.HasEnoughSKAFF("wallet-1", 30)); // answers from it at once while it refreshes
+        Assert.InRange(watch.ElapsedMilliseconds, 0, 200);
         EconomyManager.SubtractSKAFF("wallet-1", 50);
         Assert.True(Game.Wait(() => (long)Profile(master, "wallet-1")["skaff"] == 0));
         Assert.False(EconomyManager.HasEnoughSKAFF("wallet-1", 1));

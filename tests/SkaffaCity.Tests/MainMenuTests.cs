@@ -83,7 +83,8 @@ public class MainMenuTests
         Assert.Equal("1", GameManager.GetCurrentPlayerId());
         Assert.Equal("speler", PlayerPrefs.GetString("SavedUsername"));
         Assert.Equal("city-1", PlayerPrefs.GetString("CurrentGameServer"));
-        Assert.Equal(7101, PlayerPrefs.GetInt("GameServerPort"));
+        Assert.Equal(7101, PlayerPrefs.GetInt("CurrentGameServerPort"));
+        Assert.Equal(master.GameHealthPort, PlayerPrefs.GetInt("GameServerPort")); // the setting stays
         Assert.True(EngineHost.OutputContains("LoginStatus: Connected to city-1! Welcome!"));
     }
 
@@ -92,6 +93,7 @@ public class MainMenuTests
     {
         using var master = new Master();
         master.Account("stad");
+        master.Level("stad", 3);
         var menu = Menu(master);
         Game.Do("type LoginUsername stad", "type LoginPassword geheim1", "click LoginButton");
         Assert.True(Game.Wait(() => menu.mainMenuPanel.activeSelf, 8));
@@ -100,6 +102,7 @@ public class MainMenuTests
         Assert.True(Game.Logged("Game ready to play!"));
         Assert.True(Game.Logged("[GameScenePrefab] Player controller initialized for player: 1"));
         Assert.Equal("stad", GameManager.GetPlayerDisplayName());
+        Assert.Equal(3, GameManager.GetCurrentPlayerProfile().level);
         Assert.True(Game.Logged("[TPS] Speler succesvol geregistreerd bij server.") && Game.Logged("[PlayerSyncManager] Speler geregistreerd bij server"));
         Assert.Equal("stad", Game.Find<SkaffaTPSController>().username); // the name the controller registers with
         Assert.Equal("stad", (string)master.Call("GET", "/players/" + SystemInfo.deviceUniqueIdentifier)["username"]);
@@ -131,5 +134,39 @@ public class MainMenuTests
         Assert.Equal("terug", GameManager.GetPlayerUsername());
         Assert.True(Game.Logged("ExampleBalance: SKAFF Saldo: 100")); // the kept token authenticates the first call
         Assert.False(EngineHost.OutputContains("-> 401"));
+
+        GameManager.SetPlayerInfo("2", "ander", ""); // another player, logged in without a token
+        Game.Start("SkaffaCity", master.Url, "session-device");
+        Assert.True(Game.Logged("[GameManager] Loaded player info: ander (ID: 2)"));
+        Assert.Equal("", GameManager.AuthToken);
+    }
+
+    [Fact]
+    public void NetworkManager_ReachesTheGameServerSetAsCurrent_WithoutTheMasterToken()
+    {
+        int port = Game.FreePort();
+        using var gameServer = new System.Net.HttpListener();
+        gameServer.Prefixes.Add($"http://127.0.0.1:{port}/");
+        gameServer.Start();
+        var authorization = new System.Collections.Generic.List<string>();
+        System.Threading.Tasks.Task.Run(() =>
+        {
+            while (gameServer.IsListening)
+            {
+                var context = gameServer.GetContext();
+                lock (authorization) authorization.Add(context.Request.Headers["Authorization"] ?? "none");
+                context.Response.Close();
+            }
+        });
+        Game.Start("MultiplayerTest");
+        var network = NetworkManager.Instance;
+        network.SetAuthToken("master-token");
+        network.SetCurrentGameServerUrl("127.0.0.1", port);
+        network.ConnectToGameServer();
+        Assert.True(Game.Wait(() => network.IsCurrentGameServerConnected));
+        string reply = null;
+        network.CurrentGameServerGet("/status", null, (ok, response) => reply = response ?? "");
+        Assert.True(Game.Wait(() => reply != null));
+        lock (authorization) Assert.Equal(new[] { "none", "none" }, authorization);
     }
 }

@@ -46,6 +46,16 @@ public class SceneLoadingTests
         EngineHost.RunFor(screen.fadeOutTime + 0.2f);
         Assert.Equal(0f, group.alpha);
         Assert.False(screen.gameObject.activeSelf);
+
+        screen.SetVisibility(true); // shown again once hidden
+        EngineHost.RunFor(screen.fadeInTime + 0.2f);
+        Assert.True(screen.gameObject.activeSelf);
+        screen.SetVisibility(false);
+        EngineHost.RunFrames(3);
+        screen.SetVisibility(true); // a show during a fade-out wins
+        EngineHost.RunFor(screen.fadeOutTime + 0.2f);
+        Assert.True(screen.gameObject.activeSelf);
+        Assert.Equal(1f, group.alpha);
     }
 
     [Fact]
@@ -62,6 +72,7 @@ public class SceneLoadingTests
         Game.Wait(() => !manager.IsLoading(), 5);
         Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
 
+        System.IO.Directory.SetCurrentDirectory(System.IO.Path.GetTempPath()); // a built player: no scene source files beside it
         manager.LoadScene("MultiplayerTest");
         Assert.True(manager.IsLoading());
         Assert.True(Game.Wait(() => !manager.IsLoading(), 8));

@@ -149,5 +149,12 @@ public sealed class Master : IDisposable
         return (string)Call("POST", "/auth/login", new { username = name, password })["token"];
     }
 
+    /// <summary>Sets an account's level in the stand-in's state (it has no levelling of its own).</summary>
+    public void Level(string name, int level)
+    {
+        var users = (System.Collections.Generic.List<JObject>)typeof(MasterServer).GetField("users", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(server);
+        users.First(u => (string)u["username"] == name)["level"] = level;
+    }
+
     public void Dispose() => server.Stop();
 }

@@ -35,6 +35,11 @@ public class WeaponTests
         Game.Do("press Mouse0");
         EngineHost.RunFor(0.5f);
         Assert.Equal(before - 3, weapon.currentAmmo);
+        weapon.skaffCost = 5; // a burst pays per round, as single shots do: no known balance, no rounds
+        EngineHost.RunFor(0.3f);
+        Game.Do("press Mouse0");
+        EngineHost.RunFor(0.5f);
+        Assert.Equal(before - 3, weapon.currentAmmo);
 
         int spare = weapon.maxAmmo;
         Game.Do("press R");

@@ -55,6 +55,10 @@ public class GameManager : MonoBehaviour
         {
             PlayerPrefs.SetString("AuthToken", token);
         }
+        else
+        {
+            PlayerPrefs.DeleteKey("AuthToken");
+        }
         PlayerPrefs.Save();
         
         OnPlayerLogin?.Invoke(playerId, username);

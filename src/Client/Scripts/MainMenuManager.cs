@@ -392,7 +392,7 @@ public class MainMenuManager : MonoBehaviour
                             // Store game server info for the game scene
                             PlayerPrefs.SetString("CurrentGameServer", serverId);
                             PlayerPrefs.SetString("GameServerIP", joinResponse.data.server.ip);
-                            PlayerPrefs.SetInt("GameServerPort", joinResponse.data.server.port);
+                            PlayerPrefs.SetInt("CurrentGameServerPort", joinResponse.data.server.port);
                             PlayerPrefs.SetString("ConnectionToken", joinResponse.data.connectionToken);
                             PlayerPrefs.Save();
                             
@@ -668,7 +668,7 @@ public class MainMenuManager : MonoBehaviour
         }
 
         // Set up player profile for game
-        var profile = new PlayerProfile
+        var profile = GameManager.GetCurrentPlayerProfile() ?? new PlayerProfile
         {
             level = 1,
             xp = 0,

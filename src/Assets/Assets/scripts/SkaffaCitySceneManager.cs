@@ -240,12 +240,14 @@ public class SkaffaCitySceneManager : MonoBehaviour
             return false;
         }
 
-        // Check if scene file exists
+#if UNITY_EDITOR
+        // Check if scene file exists (only the editor has the scene files)
         if (!System.IO.File.Exists(sceneRef.scenePath))
         {
             Debug.LogError($"[SkaffaCitySceneManager] Scene file not found: {sceneRef.scenePath}");
             return false;
         }
+#endif
 
         // Check build index
         if (sceneRef.buildIndex < 0 || sceneRef.buildIndex >= SceneManager.sceneCountInBuildSettings)

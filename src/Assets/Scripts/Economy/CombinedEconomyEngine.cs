@@ -69,14 +69,8 @@ public static class EconomyManager
             checkComplete = true;
         }));
 
-        // Wacht even op result (blocking maar met timeout)
-        float timeout = Time.realtimeSinceStartup;
-        while (!checkComplete && Time.realtimeSinceStartup - timeout < 0.5f)
-        {
-            System.Threading.Thread.Sleep(10);
-        }
-
-        return checkComplete && hasEnough; // Fallback naar false bij timeout
+        // Niet blokkerend wachten: tot de check klaar is geldt de laatst bekende stand (false zonder stand)
+        return checkComplete ? hasEnough : skaffCache.TryGetValue(playerId, out int lastKnown) && lastKnown >= amount;
     }
 
     private static System.Collections.IEnumerator CheckSkaffCoroutine(string playerId, int amount, System.Action<bool> callback)

@@ -158,11 +158,6 @@ public class LoadingScreen : MonoBehaviour
 
     private IEnumerator FadeCoroutine(bool fadeIn)
     {
-        if (fadeIn)
-        {
-            gameObject.SetActive(true);
-        }
-
         float startAlpha = canvasGroup.alpha;
         float targetAlpha = fadeIn ? 1f : 0f;
         float duration = fadeIn ? fadeInTime : fadeOutTime;

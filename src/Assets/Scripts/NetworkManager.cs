@@ -49,7 +49,6 @@ public class NetworkManager : MonoBehaviour
     private string authToken = "";
     private bool isBackendConnected = false;
     private bool isGameServerConnected = false;
-    private string gameServerAddress = "";
     [Tooltip("Timeout voor netwerkverzoeken in seconden")]
     public float requestTimeout = 10.0f;
     [Tooltip("Sta insecure HTTP verbindingen toe voor development")]
@@ -601,7 +600,6 @@ public class NetworkManager : MonoBehaviour
     {
         currentGameServerAddress = address;
         currentGameServerPort = port;
-        gameServerAddress = address;
         LogMessage($"[NetworkManager] Game Server URL set to: {currentGameServerAddress}:{currentGameServerPort}");
     }
 

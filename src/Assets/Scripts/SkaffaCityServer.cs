@@ -536,7 +536,7 @@ public class SkaffaCityServer : MonoBehaviour
         string username = packet.data?["username"]?.ToString() ?? "Unknown";
         
         // An id that another client holds stays with that client
-        if (connectedPlayers.TryGetValue(playerId, out var existingPlayer) && existingPlayer.clientKey != clientKey)
+        if (connectedPlayers.ContainsKey(playerId) && !IsSentByPlayer(playerId, clientKey))
         {
             SendPacket(clientEndPoint, new GamePacket
             {
@@ -598,7 +598,7 @@ public class SkaffaCityServer : MonoBehaviour
     /// </summary>
     private void HandlePlayerMove(GamePacket packet, string clientKey)
     {
-        if (!connectedPlayers.ContainsKey(packet.playerId) || connectedPlayers[packet.playerId].clientKey != clientKey) return;
+        if (!IsSentByPlayer(packet.playerId, clientKey)) return;
         
         var player = connectedPlayers[packet.playerId];
         player.lastSeen = Time.realtimeSinceStartup;
@@ -642,7 +642,7 @@ public class SkaffaCityServer : MonoBehaviour
     /// </summary>
     private void HandlePlayerAction(GamePacket packet, string clientKey)
     {
-        if (!connectedPlayers.ContainsKey(packet.playerId) || connectedPlayers[packet.playerId].clientKey != clientKey) return;
+        if (!IsSentByPlayer(packet.playerId, clientKey)) return;
         
         var player = connectedPlayers[packet.playerId];
         player.lastSeen = Time.realtimeSinceStartup;
@@ -656,7 +656,7 @@ public class SkaffaCityServer : MonoBehaviour
     /// </summary>
     private void HandleChatMessage(GamePacket packet, string clientKey)
     {
-        if (!connectedPlayers.ContainsKey(packet.playerId) || connectedPlayers[packet.playerId].clientKey != clientKey || packet.data == null) return;
+        if (!IsSentByPlayer(packet.playerId, clientKey) || packet.data == null) return;
         
         var player = connectedPlayers[packet.playerId];
         player.lastSeen = Time.realtimeSinceStartup;
@@ -678,7 +678,7 @@ public class SkaffaCityServer : MonoBehaviour
         });
         
         // A ping from a connected player keeps it alive
-        if (connectedPlayers.ContainsKey(packet.playerId) && connectedPlayers[packet.playerId].clientKey == clientEndPoint.ToString())
+        if (IsSentByPlayer(packet.playerId, clientEndPoint.ToString()))
             connectedPlayers[packet.playerId].lastSeen = Time.realtimeSinceStartup;
     }
     
@@ -687,7 +687,7 @@ public class SkaffaCityServer : MonoBehaviour
     /// </summary>
     private void HandlePlayerLeave(GamePacket packet, string clientKey)
     {
-        if (connectedPlayers.ContainsKey(packet.playerId) && connectedPlayers[packet.playerId].clientKey == clientKey)
+        if (IsSentByPlayer(packet.playerId, clientKey))
         {
             var player = connectedPlayers[packet.playerId];
             connectedPlayers.Remove(packet.playerId);
@@ -798,6 +798,14 @@ public class SkaffaCityServer : MonoBehaviour
         {
             LogError($"Error sending packet: {e.Message}");
         }
+    }
+    
+    /// <summary>
+    /// Whether a packet comes from the client that joined as this player
+    /// </summary>
+    private bool IsSentByPlayer(string playerId, string clientKey)
+    {
+        return connectedPlayers.TryGetValue(playerId, out var player) && player.clientKey == clientKey;
     }
     
     /// <summary>

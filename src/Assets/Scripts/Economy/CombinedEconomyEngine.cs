@@ -60,17 +60,11 @@ public static class EconomyManager
             return skaffCache[playerId] >= amount;
         }
 
-        bool hasEnough = false;
-        bool checkComplete = false;
-
-        // Coroutine voor asynchrone check
-        PelderaMonoBehaviour.Instance.StartCoroutine(CheckSkaffCoroutine(playerId, amount, result => {
-            hasEnough = result;
-            checkComplete = true;
-        }));
+        // Coroutine voor asynchrone check: die vernieuwt de cache
+        PelderaMonoBehaviour.Instance.StartCoroutine(CheckSkaffCoroutine(playerId, amount, result => { }));
 
         // Niet blokkerend wachten: tot de check klaar is geldt de laatst bekende stand (false zonder stand)
-        return checkComplete ? hasEnough : skaffCache.TryGetValue(playerId, out int lastKnown) && lastKnown >= amount;
+        return skaffCache.TryGetValue(playerId, out int lastKnown) && lastKnown >= amount;
     }
 
     private static System.Collections.IEnumerator CheckSkaffCoroutine(string playerId, int amount, System.Action<bool> callback)

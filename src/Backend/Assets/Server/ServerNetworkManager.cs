@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Collections;
 using System.Collections.Generic;
@@ -314,8 +315,11 @@ public class ServerNetworkManager : MonoBehaviour
     
     private string GenerateServerToken()
     {
-        // Simple token generation
-        string tokenData = $"{serverId}:{Environment.GetEnvironmentVariable("SERVER_SECRET") ?? "default-secret"}:{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 60000}";
+        // Token: the id and minute, signed with an HMAC keyed by the secret; the secret itself is never sent (unset: no signature)
+        string secret = Environment.GetEnvironmentVariable("SERVER_SECRET");
+        long minute = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 60000;
+        string signature = string.IsNullOrEmpty(secret) ? "" : Convert.ToBase64String(new HMACSHA256(Encoding.UTF8.GetBytes(secret)).ComputeHash(Encoding.UTF8.GetBytes($"{serverId}:{minute}")));
+        string tokenData = $"{serverId}:{signature}:{minute}";
         return Convert.ToBase64String(Encoding.UTF8.GetBytes(tokenData));
     }
     

@@ -76,13 +76,14 @@ public class DedicatedServerTests
         EngineHost.RunFor(2f);
         Assert.InRange(server.GetServerStatus().tickCount - ticks, 34, 46); // the config's 20 Hz
         lock (EngineHost.Output) Assert.Single(EngineHost.Output, l => l.EndsWith("[SERVER] ✅ Successfully registered with master server"));
-        var token = typeof(ServerNetworkManager).GetMethod("GenerateServerToken", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        var generateToken = typeof(ServerNetworkManager).GetMethod("GenerateServerToken", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        Func<string> token = () => Encoding.UTF8.GetString(Convert.FromBase64String((string)generateToken.Invoke(server.GetComponent<ServerNetworkManager>(), null)));
         Environment.SetEnvironmentVariable("SERVER_SECRET", "stadsgeheim");
-        string signed = Encoding.UTF8.GetString(Convert.FromBase64String((string)token.Invoke(server.GetComponent<ServerNetworkManager>(), null)));
+        string signed = token();
         Environment.SetEnvironmentVariable("SERVER_SECRET", null);
         Assert.Matches("^city-t:[^:]+:[0-9]+$", signed);
         Assert.DoesNotContain("stadsgeheim", signed); // the secret itself is not sent
-        Assert.Matches("^city-t::[0-9]+$", Encoding.UTF8.GetString(Convert.FromBase64String((string)token.Invoke(server.GetComponent<ServerNetworkManager>(), null)))); // no built-in secret
+        Assert.Matches("^city-t::[0-9]+$", token()); // no built-in secret
 
         Assert.True(Game.Logged("📊 Server Stats - Players: 0/50", 8));
         master.Call("POST", "/internal/servers/unregister", new { serverId = "city-t" });

@@ -82,7 +82,7 @@ public static class MainMenuScene
             config.serverPort = Split(StartOptions.MasterUrl).port;
         }
         sceneManager.sceneConfiguration = config;
-        var loading = Panel("LoadingScreen", sceneManager.transform, false);
+        var loading = Panel("LoadingScreen", sceneManager.transform);
         var screen = loading.AddComponent<LoadingScreen>();
         screen.backgroundImage = loading.GetComponent<UnityEngine.UI.Image>();
         screen.progressBar = Slider("LoadingProgress", loading.transform, 0f, 1f, 0f);

@@ -38,7 +38,8 @@ public class LoadingScreen : MonoBehaviour
         // Initialize UI
         InitializeUI();
         
-        // Start hidden
+        // Start hidden: the object wakes active, so it counts as visible until this hides it
+        isVisible = true;
         SetVisibility(false, true);
     }
 

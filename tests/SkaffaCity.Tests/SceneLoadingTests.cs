@@ -28,8 +28,9 @@ public class SceneLoadingTests
     {
         Game.Start("MainMenu");
         var screen = Object.FindObjectsOfType<SkaffaCitySceneManager>()[0].loadingScreen.GetComponent<LoadingScreen>();
-        screen.gameObject.SetActive(true);
-        EngineHost.RunFrames(1);
+        var group = screen.GetComponent<CanvasGroup>();
+        Assert.False(screen.gameObject.activeSelf); // woken in the scene, it starts hidden
+        Assert.Equal(0f, group.alpha);
         screen.UpdateProgress(0.456f, "Stad laden...");
         Assert.Equal("46%", screen.percentageText.text);
         Assert.Equal(0.456f, screen.progressBar.value, 3);
@@ -37,7 +38,6 @@ public class SceneLoadingTests
         screen.UpdateProgress(1.7f);
         Assert.Equal("100%", screen.percentageText.text);
 
-        var group = screen.GetComponent<CanvasGroup>();
         screen.SetVisibility(true, true);
         Assert.Equal(1f, group.alpha);
         screen.SetVisibility(false);
@@ -75,6 +75,8 @@ public class SceneLoadingTests
         System.IO.Directory.SetCurrentDirectory(System.IO.Path.GetTempPath()); // a built player: no scene source files beside it
         manager.LoadScene("MultiplayerTest");
         Assert.True(manager.IsLoading());
+        Assert.True(manager.loadingScreen.activeSelf);
+        Assert.Equal(1f, manager.loadingScreen.GetComponent<CanvasGroup>().alpha);
         Assert.True(Game.Wait(() => !manager.IsLoading(), 8));
         Assert.Equal("MultiplayerTest", manager.GetCurrentSceneName());
         Assert.True(EngineHost.OutputContains("Loading MultiplayerTest... (33"));

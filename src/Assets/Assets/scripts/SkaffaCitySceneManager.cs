@@ -317,7 +317,9 @@ public class SkaffaCitySceneManager : MonoBehaviour
     {
         if (loadingScreen != null)
         {
-            loadingScreen.SetActive(show);
+            LoadingScreen screen = loadingScreen.GetComponent<LoadingScreen>();
+            if (screen != null) screen.SetVisibility(show, true); // shows its hidden canvas too, not only the object
+            else loadingScreen.SetActive(show);
         }
     }
 

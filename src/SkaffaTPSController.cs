@@ -645,8 +645,8 @@ public class SkaffaTPSController : MonoBehaviour
                         var balanceData = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, object>>(response);
                         if (balanceData != null && balanceData.ContainsKey("balance"))
                         {
-                            int splayerBalance = Convert.ToInt32(balanceData["balance"]);
-                            int penalty = Mathf.CeilToInt(splayerBalance * deathPenaltyPercent / 100f);
+                            int playerBalance = Convert.ToInt32(balanceData["balance"]);
+                            int penalty = Mathf.CeilToInt(playerBalance * deathPenaltyPercent / 100f);
                             // Deduct penalty via server transaction
                             networkManager.TransferSkaff("system", penalty, "death_penalty", (
                                 (bool transferSuccess, string transferResponse) => {

@@ -711,7 +711,7 @@ public class SkaffaCityServer : MonoBehaviour
     /// </summary>
     private void UpdateGameState(float deltaTime)
     {
-        foreach (var gameObject in gameObjects.Values)
+        foreach (var serverObject in gameObjects.Values)
         {
         }
     }

@@ -158,8 +158,8 @@ public class HeadlessServerLauncher : MonoBehaviour
         if (prefab == null) return false;
         
         // Check for potential circular references
-        var launcherComponents = prefab.GetComponent<HeadlessServerLauncher>();
-        if (launcherComponents != null)
+        var launcherComponent = prefab.GetComponent<HeadlessServerLauncher>();
+        if (launcherComponent != null)
         {
             Debug.LogError("❌ Server prefab contains HeadlessServerLauncher - circular reference detected!");
             return false;

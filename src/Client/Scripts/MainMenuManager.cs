@@ -643,17 +643,17 @@ public class MainMenuManager : MonoBehaviour
     {
         if (applySettingsButton != null)
         {
-            var originalText = applySettingsButton.GetComponentInChildren<TextMeshProUGUI>();
-            if (originalText != null)
+            var buttonText = applySettingsButton.GetComponentInChildren<TextMeshProUGUI>();
+            if (buttonText != null)
             {
-                string original = originalText.text;
-                originalText.text = "Applied!";
-                originalText.color = Color.green;
+                string original = buttonText.text;
+                buttonText.text = "Applied!";
+                buttonText.color = Color.green;
                 
                 yield return new WaitForSeconds(1f);
                 
-                originalText.text = original;
-                originalText.color = Color.white;
+                buttonText.text = original;
+                buttonText.color = Color.white;
             }
         }
     }

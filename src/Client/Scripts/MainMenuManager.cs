@@ -586,11 +586,7 @@ public class MainMenuManager : MonoBehaviour
     private void LoadSettings()
     {
         // Load volume settings
-        float masterVol = PlayerPrefs.GetFloat("MasterVolume", 1f);
-        float musicVol = PlayerPrefs.GetFloat("MusicVolume", 1f);
-        float sfxVol = PlayerPrefs.GetFloat("SFXVolume", 1f);
-        
-        AudioListener.volume = masterVol;
+        AudioListener.volume = PlayerPrefs.GetFloat("MasterVolume", 1f);
         
         // Apply quality settings
         int qualityLevel = PlayerPrefs.GetInt("QualityLevel", QualitySettings.GetQualityLevel());

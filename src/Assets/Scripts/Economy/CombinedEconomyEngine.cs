@@ -5,7 +5,7 @@ using UnityEngine;
 using Newtonsoft.Json;
 using System.Threading;
 
-// 1) Economy Manager - Met backend API integratie
+// Economy Manager - Met backend API integratie
 public static class EconomyManager
 {
     private static readonly Dictionary<string, int> skaffCache = new Dictionary<string, int>();
@@ -69,14 +69,11 @@ public static class EconomyManager
 
     private static System.Collections.IEnumerator CheckSkaffCoroutine(string playerId, int amount, System.Action<bool> callback)
     {
-        bool hasEnough = false;
-        
         yield return PelderaMonoBehaviour.Instance.StartCoroutine(
             DatabaseManager.Instance.GetOrCreateProfile(playerId, profile => {
                 skaffCache[playerId] = (int)profile.skaff;
                 lastCacheUpdate[playerId] = Time.time;
-                hasEnough = profile.skaff >= amount;
-                callback(hasEnough);
+                callback(profile.skaff >= amount);
             },
             err => {
                 Debug.LogError($"[Economy] GetProfile error bij SKAFF check: {err}");
@@ -86,7 +83,7 @@ public static class EconomyManager
     }
 }
 
-// 2) Faction Manager
+// Faction Manager
 public static class FactionManager
 {
     private static readonly string[] factionNames = {

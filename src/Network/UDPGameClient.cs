@@ -153,7 +153,8 @@ public class UDPGameClient : MonoBehaviour
             var addresses = Dns.GetHostAddresses(hostname);
             if (addresses.Length > 0)
             {
-                return addresses[0].ToString();
+                // De UdpClient is IPv4: een IPv4 adres gaat voor
+                return (Array.Find(addresses, a => a.AddressFamily == AddressFamily.InterNetwork) ?? addresses[0]).ToString();
             }
         }
         catch (Exception e)

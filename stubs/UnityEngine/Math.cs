@@ -98,6 +98,12 @@ namespace UnityEngine
 
         public Quaternion Inverse() => new Quaternion(-x, -y, -z, w);
 
+        // the same rotation (q and -q included), up to float noise
+        public static bool operator ==(Quaternion a, Quaternion b) => MathF.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w) > 0.999999f;
+        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
+        public override bool Equals(object o) => o is Quaternion q && this == q;
+        public override int GetHashCode() => HashCode.Combine(x, y, z, w);
+
         public Vector3 eulerAngles
         {
             get

@@ -61,6 +61,21 @@ public class DedicatedServerTests
         Assert.True(EngineHost.OutputContains("🎮 Client mode - server launcher disabled"));
         Assert.Null(UnityEngine.Object.FindObjectOfType<HeadlessServerLauncher>());
         Assert.Null(UnityEngine.Object.FindObjectOfType<SkaffaCityServer>());
+
+        // headless again: a launcher with auto start off starts nothing; of two launchers in one scene, one starts the server
+        Application.isBatchMode = true;
+        Environment.SetEnvironmentVariable("SERVER_PORT", Game.FreeUdpPort().ToString());
+        EngineHost.Build(() => EngineHost.SetField(new GameObject("ManualLauncher").AddComponent<HeadlessServerLauncher>(), "autoStartOnHeadless", false));
+        EngineHost.RunFor(0.5f);
+        Assert.Null(UnityEngine.Object.FindObjectOfType<SkaffaCityServer>());
+        EngineHost.Build(() =>
+        {
+            new GameObject("LauncherA").AddComponent<HeadlessServerLauncher>();
+            new GameObject("LauncherB").AddComponent<HeadlessServerLauncher>();
+        });
+        Assert.True(Game.Logged("✅ SkaffaCity Server initialized successfully"));
+        Assert.Single(UnityEngine.Object.FindObjectsOfType<HeadlessServerLauncher>());
+        Assert.Single(UnityEngine.Object.FindObjectsOfType<SkaffaCityServer>());
     }
 
     [Fact]
@@ -100,6 +115,8 @@ public class DedicatedServerTests
 
         EngineHost.Shutdown();
         Assert.Empty(master.Call("POST", "/client/connectmaster")["data"]["availableServers"]);
+        Assert.True(EngineHost.OutputContains("[SERVER] ✅ Successfully unregistered from master server")); // both unregisters ran to their end
+        Assert.True(EngineHost.OutputContains("[SERVER_NET] 🛑 Unregistered from master server"));
     }
 
     [Fact]
@@ -226,10 +243,28 @@ public class DedicatedServerTests
         Assert.True(Game.Wait(() => manager.IsConnectedToGameServer()));
         Assert.Equal("server-" + port, manager.GetCurrentServer().id);
         Assert.Equal(1, server.GetPlayerCount());
+        Assert.True(Game.Logged("✅ Succesvol verbonden met game server!"));
 
         manager.LeaveServer();
         Assert.True(Game.Logged("[GameServerManager] ✅ Server succesvol verlaten"));
         Assert.Null(manager.GetCurrentServer());
+        Assert.True(Game.Wait(() => server.GetPlayerCount() == 0));
+
+        // the manager goes while joined (a scene change): it still leaves to the end
+        manager.JoinBestServer();
+        Assert.True(Game.Wait(() => manager.IsConnectedToGameServer()));
+        int left = 0;
+        Action onLeft = () => left++;
+        GameServerManager.OnServerLeft += onLeft;
+        try
+        {
+            UnityEngine.Object.DestroyImmediate(manager.gameObject);
+            Assert.Equal(1, left);
+        }
+        finally
+        {
+            GameServerManager.OnServerLeft -= onLeft;
+        }
         Assert.True(Game.Wait(() => server.GetPlayerCount() == 0));
     }
 }

@@ -168,5 +168,7 @@ public class MainMenuTests
         network.CurrentGameServerGet("/status", null, (ok, response) => reply = response ?? "");
         Assert.True(Game.Wait(() => reply != null));
         lock (authorization) Assert.Equal(new[] { "none", "none" }, authorization);
+        network.SetCurrentGameServerUrl("127.0.0.1", Game.FreePort());
+        Assert.False(network.IsCurrentGameServerConnected); // another server, not tested yet
     }
 }

@@ -48,6 +48,8 @@ public class OtherPlayersTests
         master.Call("POST", "/players/attributes", new { id = "other-1", health = 60, factionId = 4 });
         Assert.True(Game.Wait(() => Vector3.Distance(remote.transform.position, new Vector3(-4, 0, 1)) < 0.1f && remote.factionId == 4));
         Assert.Equal(4, FactionManager.GetFaction("other-1"));
+        master.Call("POST", "/players/register", new { id = "other-1", username = "buurvrouw", position = new[] { -4f, 0f, 1f }, factionId = 4 });
+        Assert.True(Game.Wait(() => remote.usernameText.text == "buurvrouw")); // a new name shows on its label
         EngineHost.RunFor(0.5f);
         Assert.True(Vector3.Distance(remote.transform.position, new Vector3(-4, 0, 1)) < 0.1f); // stays where the other player is
 
@@ -72,6 +74,8 @@ public class OtherPlayersTests
         var test = Game.Find<MultiplayerTestManager>();
         Assert.True(Game.Wait(() => NetworkManager.Instance.IsMasterServerConnected)); // as a person, after the start-up check
         Game.Do("click SpawnPlayerButton");
+        Game.Do($"type ServerUrl 127.0.0.1:{master.Port}", "type Username tester", "type Password geheim1", "click ConnectButton");
+        Assert.Equal($"Ongeldig server adres: 127.0.0.1:{master.Port}", test.statusText.text); // no scheme
         Game.Do($"type ServerUrl {master.Url}", "type Username tester", "type Password fout", "click ConnectButton");
         Assert.True(Game.Wait(() => test.statusText.text == "Verbinding mislukt: Invalid username or password"), test.statusText.text);
 
@@ -81,6 +85,7 @@ public class OtherPlayersTests
         var local = Object.FindObjectOfType<SkaffaTPSController>();
         Assert.NotNull(local);
         Assert.Equal("1", local.FactionId);
+        Assert.False(test.spawnPlayerButton.interactable); // one player at a time
         Assert.True(Game.Wait(() => test.statusText.text.StartsWith("Speler geregistreerd")));
         Assert.True(Game.Logged("[TPS] Speler succesvol geregistreerd bij server."));
         var registered = master.Call("GET", "/players/" + SystemInfo.deviceUniqueIdentifier);
@@ -101,7 +106,7 @@ public class OtherPlayersTests
     [Fact]
     public void NetworkUIDemo_LogInBalanceFactionsAndJoin()
     {
-        using var master = new Master();
+        using var master = new Master(offlineAfter: 60);
         var tps = Game.City(master, "demo");
         Game.Do("type DemoUsername demo", "type DemoPassword geheim1", "click DemoLoginButton");
         Assert.True(Game.Logged("[screen] DemoGamePanel shown"));
@@ -114,8 +119,12 @@ public class OtherPlayersTests
 
         Game.Do("pick DemoFactionDropdown 2", "click DemoJoinFactionButton");
         Assert.True(Game.Logged("Lid geworden van factie 2"));
+        Assert.True(Game.Wait(() => SkaffaNetworkManager.Instance.GetAllPlayers().Count > 0));
         Game.Do("click DemoLogoutButton");
         Assert.True(Game.Find<UnityEngine.UI.Image>("DemoLoginPanel").gameObject.activeSelf);
+        Other(master, 1f);
+        EngineHost.RunFor(2.5f); // logged out: the player list is no longer synced
+        Assert.Empty(SkaffaNetworkManager.Instance.GetAllPlayers());
     }
 
     [Fact]

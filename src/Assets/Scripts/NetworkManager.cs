@@ -543,6 +543,7 @@ public class NetworkManager : MonoBehaviour
 
     public void SetCurrentGameServerUrl(string address, int port)
     {
+        if (address != currentGameServerAddress || port != currentGameServerPort) isCurrentGameServerConnected = false; // another server: not tested yet
         currentGameServerAddress = address;
         currentGameServerPort = port;
         LogMessage($"Current game server ingesteld: {currentGameServerAddress}:{currentGameServerPort}");
@@ -598,6 +599,7 @@ public class NetworkManager : MonoBehaviour
     /// </summary>
     public void SetGameServerUrl(string address, int port)
     {
+        if (address != currentGameServerAddress || port != currentGameServerPort) isCurrentGameServerConnected = false; // another server: not tested yet
         currentGameServerAddress = address;
         currentGameServerPort = port;
         LogMessage($"[NetworkManager] Game Server URL set to: {currentGameServerAddress}:{currentGameServerPort}");

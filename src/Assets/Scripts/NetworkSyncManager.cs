@@ -219,6 +219,7 @@ public class NetworkSyncManager : MonoBehaviour
             {
                 netPlayer.UpdateFaction(factionId);
                 netPlayer.username = username;
+                if (netPlayer.usernameText != null) netPlayer.usernameText.text = username;
             }
         }
     }

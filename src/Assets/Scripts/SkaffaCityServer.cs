@@ -882,8 +882,11 @@ public class SkaffaCityServer : MonoBehaviour
         udpServer?.Close();
         udpServer?.Dispose();
         
-        // Unregister from master server
-        StartCoroutine(UnregisterFromMasterServer());
+        // Unregister from master server, to the end here: the server stops as its object quits or is destroyed
+        for (var unregister = UnregisterFromMasterServer(); unregister.MoveNext();)
+        {
+            while (unregister.Current is AsyncOperation operation && !operation.isDone) System.Threading.Thread.Sleep(10);
+        }
         
         LogMessage("✅ Server stopped gracefully");
     }

@@ -29,6 +29,7 @@ public class SkaffaNetworkManager : MonoBehaviour
     
     // API-gebaseerde spelerssynchronisatie
     private string currentPlayerId = "";
+    private Coroutine playerPositionSync;
     [Header("Player Sync Settings")]
     [Tooltip("Hoe vaak de speler positie wordt gesynchroniseerd (in seconden)")]
     public float playerSyncInterval = 1f;
@@ -284,6 +285,10 @@ public class SkaffaNetworkManager : MonoBehaviour
         networkManager.SetAuthToken("");
         OnLoginStatusChanged?.Invoke(false);
         
+        // Stop player sync; a new login registers a new player
+        currentPlayerId = "";
+        if (playerPositionSync != null) StopCoroutine(playerPositionSync);
+        
         // Clear player list
         otherPlayers.Clear();
         OnPlayersUpdated?.Invoke(otherPlayers);
@@ -354,7 +359,7 @@ public class SkaffaNetworkManager : MonoBehaviour
                             player.PlayerId = currentPlayerId;
                         
                             // Start periodieke updates van positieinformatie
-                            StartCoroutine(SyncPlayerPositionRoutine(player));
+                            playerPositionSync = StartCoroutine(SyncPlayerPositionRoutine(player));
                         
                             callback?.Invoke(true, data.data.player.id);
                         }
@@ -515,7 +520,7 @@ public class SkaffaNetworkManager : MonoBehaviour
             
             networkManager.Get("/players", parameters, (success, response) =>
             {
-                if (success)
+                if (success && !string.IsNullOrEmpty(currentPlayerId)) // niet na uitloggen
                 {
                     try
                     {

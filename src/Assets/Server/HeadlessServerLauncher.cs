@@ -16,9 +16,9 @@ public class HeadlessServerLauncher : MonoBehaviour
     
     void Awake()
     {
-        // Ensure only one instance exists
+        // Ensure only one instance exists (the first one found stays)
         var allLaunchers = FindObjectsOfType<HeadlessServerLauncher>();
-        if (allLaunchers.Length > 1)
+        if (allLaunchers.Length > 1 && allLaunchers[0] != this)
         {
             Debug.LogWarning("⚠️ Multiple HeadlessServerLauncher instances detected, destroying duplicate");
             Destroy(gameObject);
@@ -31,7 +31,7 @@ public class HeadlessServerLauncher : MonoBehaviour
         Debug.Log($"🔍 Graphics Device: {SystemInfo.graphicsDeviceType}");
         Debug.Log($"🔍 Batch Mode: {Application.isBatchMode}");
         
-        if (isHeadless || HasServerArguments())
+        if (autoStartOnHeadless && (isHeadless || HasServerArguments()))
         {
             Debug.Log("🖥️ Headless server mode detected - starting SkaffaCity server...");
             

@@ -351,10 +351,13 @@ public class GameServerManager : MonoBehaviour
         // Unsubscribe from events
         NetworkManager.OnAuthenticationSuccess -= OnAuthenticationSuccess;
         
-        // Disconnect from server
+        // Disconnect from server, to the end here: a coroutine does not outlive its destroyed object
         if (IsConnectedToGameServer())
         {
-            LeaveServer();
+            for (var leave = LeaveServerCoroutine(); leave.MoveNext();)
+            {
+                while (leave.Current is AsyncOperation operation && !operation.isDone) System.Threading.Thread.Sleep(10);
+            }
         }
     }
 }

@@ -115,7 +115,11 @@ public class MultiplayerTestManager : MonoBehaviour
         // Set backend URL
         if (networkManager != null)
         {
-            var uri = new System.Uri(serverUrlInput.text);
+            if (!System.Uri.TryCreate(serverUrlInput.text, System.UriKind.Absolute, out var uri))
+            {
+                UpdateStatus("Ongeldig server adres: " + serverUrlInput.text, Color.red);
+                return;
+            }
             networkManager.SetBackendUrl(serverUrlInput.text, uri.Port);
         }
         
@@ -228,6 +232,7 @@ public class MultiplayerTestManager : MonoBehaviour
         }
         
         UpdateStatus("Lokale speler gespawned", Color.green);
+        UpdateUI();
     }
     
     void UpdateUI()

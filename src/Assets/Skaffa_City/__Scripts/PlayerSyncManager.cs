@@ -70,9 +70,9 @@ public class PlayerSyncManager : MonoBehaviour
         positionSyncTimer += Time.deltaTime;
         attributeSyncTimer += Time.deltaTime;
         
-        // Sync positie als de timer is verstreken EN we een minimale afstand hebben afgelegd
+        // Sync positie als de timer is verstreken EN we een minimale afstand hebben afgelegd of zijn gedraaid
         if (positionSyncTimer >= positionSyncInterval && 
-            Vector3.Distance(transform.position, lastSyncedPosition) > minPositionDelta)
+            (Vector3.Distance(transform.position, lastSyncedPosition) > minPositionDelta || transform.rotation != lastSyncedRotation))
         {
             SyncPosition();
             positionSyncTimer = 0f;

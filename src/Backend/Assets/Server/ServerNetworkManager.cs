@@ -339,7 +339,11 @@ public class ServerNetworkManager : MonoBehaviour
     {
         if (isRegistered)
         {
-            StartCoroutine(UnregisterFromMasterServer());
+            // to the end here: a coroutine does not outlive its destroyed object
+            for (var unregister = UnregisterFromMasterServer(); unregister.MoveNext();)
+            {
+                while (unregister.Current is AsyncOperation operation && !operation.isDone) System.Threading.Thread.Sleep(10);
+            }
         }
     }
     

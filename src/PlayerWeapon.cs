@@ -65,6 +65,7 @@ public class PlayerWeapon : MonoBehaviour
     private const float FLASH_DURATION = 0.05f;
     private int impactPoolIndex = 0;
     private GameObject[] impactPool;
+    private Coroutine[] impactDeactivations = new Coroutine[MAX_IMPACT_POOL];
     private const int MAX_IMPACT_POOL = 20;
     private const int SHOTGUN_PELLETS = 8;
     private const float SHOTGUN_SPREAD = 0.1f;
@@ -389,8 +390,8 @@ public class PlayerWeapon : MonoBehaviour
         {
             shellRb.AddForce(shellEjectionPoint.right * SHELL_EJECTION_FORCE + Vector3.up * SHELL_EJECTION_FORCE * 0.5f + Random.insideUnitSphere * 0.5f, ForceMode.Impulse);
             shellRb.AddTorque(Random.insideUnitSphere * 10, ForceMode.Impulse);
-            Destroy(shellInstance, 5f);
         }
+        Destroy(shellInstance, 5f);
     }
 
     private void ShowImpactEffect(Vector3 position, Vector3 normal, bool isHeadshot = false)
@@ -398,6 +399,7 @@ public class PlayerWeapon : MonoBehaviour
         if (impactPool != null && impactPool.Length > 0)
         {
             GameObject impact = impactPool[impactPoolIndex];
+            int impactSlot = impactPoolIndex;
             impactPoolIndex = (impactPoolIndex + 1) % MAX_IMPACT_POOL;
 
             if (impact != null)
@@ -429,7 +431,9 @@ public class PlayerWeapon : MonoBehaviour
 
                 impact.SetActive(true);
                 
-                StartCoroutine(DeactivateAfterDelay(impact, 2f));
+                // A reused impact gets its full time: the earlier deactivation stops
+                if (impactDeactivations[impactSlot] != null) StopCoroutine(impactDeactivations[impactSlot]);
+                impactDeactivations[impactSlot] = StartCoroutine(DeactivateAfterDelay(impact, 2f));
             }
         }
     }

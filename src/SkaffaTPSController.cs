@@ -626,7 +626,7 @@ public class SkaffaTPSController : MonoBehaviour
         {
             networkManager.ReceiveReward(killerId, UnityEngine.Random.Range(50, 101), "player_kill", null);
         }
-        else
+        else if (!string.IsNullOrEmpty(killerId))
         {
             // Fallback to local reward if network not available
             int bounty = UnityEngine.Random.Range(50, 101);

@@ -65,6 +65,13 @@ public class CityServerTests
         Assert.Contains(tps.spawnPoints, p => Vector3.Distance(p.position, tps.transform.position) < 0.01f);
         Assert.Equal(100, tps.GetComponent<Health>().CurrentHealth);
         Assert.NotNull((string)Profile(master, tps.GetPlayerId())["lastOvenReset"]);
+
+        int seen;
+        lock (EngineHost.Output) seen = EngineHost.Output.Count;
+        tps.GetComponent<Health>().TakeDamage(150); // no killer: nobody gets a bounty
+        Assert.True(Game.Logged("[TPS] Death penalty applied: 9 SKAFF"));
+        EngineHost.RunFor(0.5f);
+        lock (EngineHost.Output) Assert.DoesNotContain(EngineHost.Output.Skip(seen), l => l.Contains("[Economy]") || l.Contains("Exception"));
     }
 
     [Fact]
@@ -96,6 +103,14 @@ public class CityServerTests
         Assert.False(mining.HasActiveSession);
         Assert.True(mining.CanMineAtLocation(1));
         Assert.False(mining.CanMineAtLocation(99));
+
+        int answers = 0; // a caller whose own handling fails is answered once, and no parse error is reported
+        MiningAPI.GetMiningLocations((ok, locations) => { answers++; throw new InvalidOperationException("caller"); });
+        MiningAPI.GetMiningStatus((ok, session) => { answers++; throw new InvalidOperationException("caller"); });
+        Assert.True(Game.Wait(() => answers >= 2));
+        EngineHost.RunFor(0.3f);
+        Assert.Equal(2, answers);
+        Assert.False(EngineHost.OutputContains("Failed to parse mining"));
     }
 
     [Fact]

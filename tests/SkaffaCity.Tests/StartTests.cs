@@ -67,12 +67,18 @@ public class StartTests
         PlayerPrefs.Save();
         Game.Start("MainMenu", device: "options-device");
         Game.Do("click OptionsButton", "slide MasterVolume 0.3", "slide MusicVolume 0.4", "pick QualityDropdown 1",
-            "pick ResolutionDropdown 4", "toggle FullscreenToggle off", "click ApplySettingsButton");
+            "pick ResolutionDropdown 4", "toggle FullscreenToggle off");
+        var applyLabel = Game.Find<MainMenuManager>().applySettingsButton.GetComponentInChildren<TMPro.TextMeshProUGUI>();
+        string label = applyLabel.text;
+        Game.Do("click ApplySettingsButton");
         Assert.Equal(0.3f, AudioListener.volume, 3);
         Assert.Equal(1, QualitySettings.GetQualityLevel());
         Assert.Equal(1280, Screen.width);
         Assert.False(Screen.fullScreen);
-        Assert.Equal("Applied!", Game.Find<MainMenuManager>().applySettingsButton.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+        Assert.Equal("Applied!", applyLabel.text);
+        Game.Do("click ApplySettingsButton"); // twice within the second: the label still comes back
+        EngineHost.RunFor(1.5f);
+        Assert.Equal(label, applyLabel.text);
 
         Game.Start("MainMenu", device: "options-device");
         Assert.Equal(0.4f, PlayerPrefs.GetFloat("MusicVolume"), 3);

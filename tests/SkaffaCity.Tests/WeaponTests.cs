@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -46,6 +47,30 @@ public class WeaponTests
         EngineHost.RunFor(weapon.reloadTime + 0.3f);
         Assert.Equal(12, weapon.currentAmmo);
         Assert.Equal(spare - (12 - (before - 3)), weapon.maxAmmo);
+    }
+
+    [Fact]
+    public void Effects_ReusedImpactsKeepTheirTime_ShellsGoWithoutARigidbody()
+    {
+        var weapon = StartCity();
+        weapon.weaponType = PlayerWeapon.WeaponType.Shotgun;
+        weapon.shellEjectionPrefab = EngineHost.MakePrefab(new GameObject("Shell"));
+        weapon.shellEjectionPoint = weapon.muzzlePoint;
+        var cam = Camera.main.transform;
+        var wall = new GameObject("Wall").AddComponent<BoxCollider>();
+        wall.size = new Vector3(40, 40, 40);
+        wall.transform.position = cam.position + cam.forward * 60f;
+        int Active(string name) => UnityEngine.Object.FindObjectsOfType<Transform>().Count(t => t.name == name);
+
+        Game.Do("press Mouse0"); // 8 pellets a shot through the 20 impacts
+        EngineHost.RunFor(0.8f);
+        Game.Do("press Mouse0");
+        EngineHost.RunFor(0.5f);
+        Game.Do("press Mouse0");
+        EngineHost.RunFor(0.7f); // the first shot's impacts are done, the last shot's reused ones not
+        Assert.Equal(16, Active("BulletImpact(Clone)"));
+        Assert.Equal(3, Active("Shell(Clone)"));
+        Assert.True(Game.Wait(() => Active("Shell(Clone)") == 0, 5f));
     }
 
     /// <summary>Another player (another device) standing where the camera aims.</summary>

@@ -640,7 +640,7 @@ public class MainMenuManager : MonoBehaviour
         if (applySettingsButton != null)
         {
             var buttonText = applySettingsButton.GetComponentInChildren<TextMeshProUGUI>();
-            if (buttonText != null)
+            if (buttonText != null && buttonText.text != "Applied!") // already confirming: its label stays to restore
             {
                 string original = buttonText.text;
                 buttonText.text = "Applied!";

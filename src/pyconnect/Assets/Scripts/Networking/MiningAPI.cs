@@ -51,21 +51,24 @@ public static class MiningAPI
         {
             if (success)
             {
+                bool answered = false; // een fout in de callback zelf is geen parse fout
                 try
                 {
                     var apiResponse = JsonConvert.DeserializeObject<MiningResponse>(response);
                     if (apiResponse.success)
                     {
                         var locations = JsonConvert.DeserializeObject<List<MiningLocation>>(apiResponse.data.ToString());
+                        answered = true;
                         callback(true, locations);
                     }
                     else
                     {
                         Debug.LogError("Mining API error: " + apiResponse.message);
+                        answered = true;
                         callback(false, null);
                     }
                 }
-                catch (Exception e)
+                catch (Exception e) when (!answered)
                 {
                     Debug.LogError("Failed to parse mining locations: " + e.Message);
                     callback(false, null);
@@ -86,21 +89,24 @@ public static class MiningAPI
         {
             if (success)
             {
+                bool answered = false; // een fout in de callback zelf is geen parse fout
                 try
                 {
                     var apiResponse = JsonConvert.DeserializeObject<MiningResponse>(response);
                     if (apiResponse.success)
                     {
                         var session = JsonConvert.DeserializeObject<MiningSession>(apiResponse.data.ToString());
+                        answered = true;
                         callback(true, session);
                     }
                     else
                     {
                         Debug.LogError("Mining API error: " + apiResponse.message);
+                        answered = true;
                         callback(false, null);
                     }
                 }
-                catch (Exception e)
+                catch (Exception e) when (!answered)
                 {
                     Debug.LogError("Failed to parse mining session: " + e.Message);
                     callback(false, null);
@@ -121,21 +127,24 @@ public static class MiningAPI
         {
             if (success)
             {
+                bool answered = false; // een fout in de callback zelf is geen parse fout
                 try
                 {
                     var apiResponse = JsonConvert.DeserializeObject<MiningResponse>(response);
                     if (apiResponse.success)
                     {
                         var session = JsonConvert.DeserializeObject<MiningSession>(apiResponse.data.ToString());
+                        answered = true;
                         callback(true, session);
                     }
                     else
                     {
                         Debug.LogError("Mining API error: " + apiResponse.message);
+                        answered = true;
                         callback(false, null);
                     }
                 }
-                catch (Exception e)
+                catch (Exception e) when (!answered)
                 {
                     Debug.LogError("Failed to parse completed mining session: " + e.Message);
                     callback(false, null);
@@ -155,21 +164,24 @@ public static class MiningAPI
         {
             if (success)
             {
+                bool answered = false; // een fout in de callback zelf is geen parse fout
                 try
                 {
                     var apiResponse = JsonConvert.DeserializeObject<MiningResponse>(response);
                     if (apiResponse.success)
                     {
                         var session = JsonConvert.DeserializeObject<MiningSession>(apiResponse.data.ToString());
+                        answered = true;
                         callback(true, session);
                     }
                     else
                     {
                         // Geen actieve mining sessie
+                        answered = true;
                         callback(true, null);
                     }
                 }
-                catch (Exception e)
+                catch (Exception e) when (!answered)
                 {
                     Debug.LogError("Failed to parse mining status: " + e.Message);
                     callback(false, null);

@@ -883,10 +883,7 @@ public class SkaffaCityServer : MonoBehaviour
         udpServer?.Dispose();
         
         // Unregister from master server, to the end here: the server stops as its object quits or is destroyed
-        for (var unregister = UnregisterFromMasterServer(); unregister.MoveNext();)
-        {
-            while (unregister.Current is AsyncOperation operation && !operation.isDone) System.Threading.Thread.Sleep(10);
-        }
+        UnityMainThreadDispatcher.RunToEnd(UnregisterFromMasterServer());
         
         LogMessage("✅ Server stopped gracefully");
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -45,6 +46,17 @@ public class UnityMainThreadDispatcher : MonoBehaviour
         lock (_executionQueue)
         {
             _executionQueue.Enqueue(action);
+        }
+    }
+    
+    /// <summary>
+    /// Runs a coroutine to its end here and now, waiting on its web requests: for a stop or destroy, which a started coroutine does not outlive
+    /// </summary>
+    public static void RunToEnd(IEnumerator routine)
+    {
+        while (routine.MoveNext())
+        {
+            while (routine.Current is AsyncOperation operation && !operation.isDone) System.Threading.Thread.Sleep(10);
         }
     }
 }

@@ -354,10 +354,7 @@ public class GameServerManager : MonoBehaviour
         // Disconnect from server, to the end here: a coroutine does not outlive its destroyed object
         if (IsConnectedToGameServer())
         {
-            for (var leave = LeaveServerCoroutine(); leave.MoveNext();)
-            {
-                while (leave.Current is AsyncOperation operation && !operation.isDone) System.Threading.Thread.Sleep(10);
-            }
+            UnityMainThreadDispatcher.RunToEnd(LeaveServerCoroutine());
         }
     }
 }

@@ -340,10 +340,7 @@ public class ServerNetworkManager : MonoBehaviour
         if (isRegistered)
         {
             // to the end here: a coroutine does not outlive its destroyed object
-            for (var unregister = UnregisterFromMasterServer(); unregister.MoveNext();)
-            {
-                while (unregister.Current is AsyncOperation operation && !operation.isDone) System.Threading.Thread.Sleep(10);
-            }
+            UnityMainThreadDispatcher.RunToEnd(UnregisterFromMasterServer());
         }
     }
     
